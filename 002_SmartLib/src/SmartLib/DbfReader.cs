@@ -1,0 +1,50 @@
+namespace SmartLib;
+
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+public static class DbfReader
+{
+    public static (List<string> fields, List<Dictionary<string, string>> records) Read(string dbfPath)
+    {
+        using var fs = new FileStream(dbfPath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan);
+        using var br = new BinaryReader(fs);
+
+        br.ReadBytes(4); // skip version/flags
+        int recordCount = br.ReadInt32();
+        int headerLen = br.ReadInt16();
+        int recordLen = br.ReadInt16();
+        int fieldCount = (headerLen - 33) / 32;
+        var fieldNames = new List<string>();
+        var fieldLengths = new List<int>();
+        for (int i = 0; i < fieldCount; i++)
+        {
+            string name = Encoding.ASCII.GetString(br.ReadBytes(11)).TrimEnd('\0', ' ');
+            char _type = (char)br.ReadByte();
+            _ = br.ReadInt32(); // address
+            int length = br.ReadByte();
+            br.ReadBytes(14); // skip
+            fieldNames.Add(name);
+            fieldLengths.Add(length);
+        }
+        br.ReadByte(); // terminator
+
+        long maxRecords = (fs.Length - fs.Position) / Math.Max(1, recordLen);
+        var records = new List<Dictionary<string, string>>((int)Math.Max(0, Math.Min(recordCount, maxRecords)));
+        for (int r = 0; r < recordCount; r++)
+        {
+            br.ReadByte(); // deletion flag
+            var rec = new Dictionary<string, string>();
+            for (int f = 0; f < fieldCount; f++)
+            {
+                string value = Encoding.ASCII.GetString(br.ReadBytes(fieldLengths[f])).Trim();
+                rec[fieldNames[f]] = value;
+            }
+            records.Add(rec);
+        }
+
+        return (fieldNames, records);
+    }
+}

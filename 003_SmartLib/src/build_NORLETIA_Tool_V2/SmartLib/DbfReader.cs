@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Text;
+
+namespace SmartLib
+{
+    public static class DbfReader
+    {
+        public static (List<string> columnNames, List<Dictionary<string, string>> rows) Read(string dbfPath)
+        {
+            using var fs = new FileStream(dbfPath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan);
+            using var br = new BinaryReader(fs);
+
+            // Header
+            br.ReadBytes(4); // skip version and date
+            int recordCount = br.ReadInt32();
+            short headerLength = br.ReadInt16();
+            short recordLength = br.ReadInt16();
+
+            int fieldCount = (headerLength - 33) / 32;
+            var fieldNames = new List<string>();
+            var fieldLengths = new List<int>();
+
+            for (int i = 0; i < fieldCount; i++)
+            {
+                var nameBytes = br.ReadBytes(11);
+                string name = Encoding.ASCII.GetString(nameBytes).TrimEnd('\0', ' ');
+                char type = (char)br.ReadByte();
+                br.ReadInt32(); // skip field address
+                int length = br.ReadByte();
+                br.ReadBytes(14); // skip remaining bytes
+                fieldNames.Add(name);
+                fieldLengths.Add(length);
+            }
+
+            br.ReadByte(); // Header terminator
+
+            var records = new List<Dictionary<string, string>>(recordCount);
+
+            for (int r = 0; r < recordCount; r++)
+            {
+                br.ReadByte(); // deleted flag
+                var record = new Dictionary<string, string>();
+
+                for (int f = 0; f < fieldCount; f++)
+                {
+                    string value = Encoding.ASCII.GetString(br.ReadBytes(fieldLengths[f])).Trim();
+                    record[fieldNames[f]] = value;
+                }
+
+                records.Add(record);
+            }
+
+            return (fieldNames, records);
+        }
+    }
+}
