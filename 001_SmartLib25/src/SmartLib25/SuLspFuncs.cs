@@ -29,12 +29,12 @@ namespace SmartLib25
             if (tvs.Length == 1)
             {
                 string outCSVFile = Path.ChangeExtension(inSHPFile, ".csv");
-                ShapefileToCsv.ConvertShp2Csv(inSHPFile, inDBFFile, outCSVFile);
+                SmartLib.ShapefileToCsv.ConvertShp2Csv(inSHPFile, inDBFFile, outCSVFile);
             }
             else
             {
                 string outCSVFile = (string)tvs[1].Value;
-                ShapefileToCsv.ConvertShp2Csv(inSHPFile, inDBFFile, outCSVFile);
+                SmartLib.ShapefileToCsv.ConvertShp2Csv(inSHPFile, inDBFFile, outCSVFile);
             }
         }
 

@@ -75,4 +75,13 @@ namespace SmartLib
             }
         }
     }
+
+    /// <summary>
+    /// The byte order a value is provided in.
+    /// </summary>
+    public enum ProvidedOrder
+    {
+        Little,
+        Big
+    }
 }

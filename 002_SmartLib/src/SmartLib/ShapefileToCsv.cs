@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Collections.Generic;
+using SmartLib25;
 
 namespace SmartLib;
 public static class ShapefileToCsv
@@ -9,7 +10,7 @@ public static class ShapefileToCsv
     public static void ConvertShp2Csv(string shpPath, string dbfPath, string csvPath)
     {
 
-        List<string> lsAttribute = SuLib.ReadDbfnew(dbfPath);
+        List<string> lsAttribute = SmartLib25.SuLib.ReadDbfFile(dbfPath);
         using var fs = new FileStream(shpPath,
                    FileMode.Open, FileAccess.Read, FileShare.Read,
                    bufferSize: 1 << 16, FileOptions.SequentialScan);
