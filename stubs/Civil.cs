@@ -61,7 +61,14 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         readonly List<(string name, ObjectId id)> items;
         internal StyleCollectionBase(IEnumerable<(string, ObjectId)> items) { this.items = items.ToList(); }
         public int Count => items.Count;
-        public ObjectId this[string name] => items.FirstOrDefault(i => i.name == name).id is var id && !id.IsNull ? id : throw new ArgumentException("No item named " + name);
+        public ObjectId this[string name]
+        {
+            get
+            {
+                foreach (var i in items) if (i.name == name) return i.id;
+                throw new ArgumentException("No item named " + name);
+            }
+        }
         public IEnumerator<ObjectId> GetEnumerator() => items.Select(i => i.id).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -45,13 +45,12 @@ namespace Autodesk.AutoCAD.Runtime
         ListBegin = 5016, ListEnd = 5017, DottedPair = 5018, Nil = 5019, T_atom = 5021
     }
 
-    // The stand-in shows no progress bar: it only counts.
+    // The stand-in shows no progress bar.
     public class ProgressMeter
     {
-        int limit, done;
-        public void Start(string displayString) { done = 0; }
-        public void SetLimit(int max) { limit = max; }
-        public void MeterProgress() { done++; }
+        public void Start(string displayString) { }
+        public void SetLimit(int max) { }
+        public void MeterProgress() { }
         public void Stop() { }
     }
 }
@@ -281,7 +280,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 Output.Write(options.Message);
                 string line = Input.ReadLine();
                 if (line == null) return new PromptEntityResult(PromptStatus.Cancel, ObjectId.Null);
-                Output.WriteLine(line);
+                Output.Write(line);
                 Entity e = long.TryParse(line.Trim(), System.Globalization.NumberStyles.HexNumber, null, out long h)
                     ? doc.Database.ModelEntities().FirstOrDefault(x => x.H == h) : null;
                 if (e == null) { Output.Write("\n*Invalid selection*"); continue; }

@@ -3,6 +3,7 @@ using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Xunit;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -25,6 +26,8 @@ public abstract class Drawing
         SelectionSet ss => new TypedValue((int)LispDataType.SelectionSet, ss),
         _ => new TypedValue((int)LispDataType.Double, v),
     }).ToArray());
+
+    protected static void Near(Point3d expected, Point3d actual) => Assert.True(expected.DistanceTo(actual) < 1e-9, $"{expected} != {actual}");
 
     protected static object[] Values(ResultBuffer rb) => rb?.AsArray().Select(t => t.Value).ToArray();
 

@@ -14,8 +14,6 @@ public class GravityTests : Drawing
 
     Pipe PipeNamed(string name) => All<Pipe>("AECC_PIPE").Single(p => p.Name == name);
 
-    static void Near(Point3d expected, Point3d actual) => Assert.True(expected.DistanceTo(actual) < 1e-9, $"{expected} != {actual}");
-
     [Fact]
     public void Getplist_lists_parts_lists_then_families_and_sizes_by_duty()
     {

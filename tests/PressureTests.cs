@@ -14,8 +14,6 @@ public class PressureTests : Drawing
     PressurePipe[] Pipes => All<PressurePipe>("AECC_PRESSURE_PIPE");
     PressureFitting Fitting(string name) => All<PressureFitting>("AECC_FITTING").Single(f => f.Name == name);
 
-    static void Near(Point3d expected, Point3d actual) => Assert.True(expected.DistanceTo(actual) < 1e-9, $"{expected} != {actual}");
-
     [Fact]
     public void GetPStylist_lists_fitting_appurtenance_and_pipe_styles()
     {
