@@ -405,6 +405,7 @@ namespace Autodesk.Civil.DatabaseServices
         // size from the pipe's part list at each inner vertex when addBends is set.
         public void createPipeRun(string name, Polyline path, PressurePartSize pipeSize, double elevation, bool addBends)
         {
+            if (runs.Any(r => r.Name == name)) throw new ArgumentException("The network has a pipe run named " + name);
             var db = network.Database;
             var run = new PressurePipeRun(name);
             PressurePipe previous = null;
