@@ -60,7 +60,6 @@ namespace Autodesk.Civil.DatabaseServices.Styles
     {
         readonly List<(string name, ObjectId id)> items;
         internal StyleCollectionBase(IEnumerable<(string, ObjectId)> items) { this.items = items.ToList(); }
-        public int Count => items.Count;
         public ObjectId this[string name]
         {
             get
@@ -392,14 +391,12 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectIdCollection GetPartIds() => new(Parts.ToArray());
     }
 
-    public class PressurePipeRunCollection : IEnumerable<PressurePipeRun>
+    public class PressurePipeRunCollection
     {
         readonly PressurePipeNetwork network;
         readonly List<PressurePipeRun> runs = new();
         internal PressurePipeRunCollection(PressurePipeNetwork network) { this.network = network; }
         public PressurePipeRun this[string name] => runs.FirstOrDefault(r => r.Name == name) ?? throw new ArgumentException("No pipe run " + name);
-        public IEnumerator<PressurePipeRun> GetEnumerator() => runs.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         // Lays a pipe of the size along each segment of the path, at the elevation, with a bend of the same
         // size from the pipe's part list at each inner vertex when addBends is set.

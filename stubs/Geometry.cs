@@ -136,13 +136,11 @@ namespace Autodesk.AutoCAD.Geometry
             Vector3d c = Cross(b * a.DotProduct(a) - a * b.DotProduct(b), axb) * (1 / den);
             Center = end + c;
             Radius = c.Length;
-            Normal = axb * (1 / axb.Length);
         }
         public Point3d StartPoint { get; }
         public Point3d EndPoint { get; }
         public Point3d Center { get; }
         public double Radius { get; }
-        public Vector3d Normal { get; }
         static Vector3d Cross(Vector3d u, Vector3d v) => new Vector3d(u.Y * v.Z - u.Z * v.Y, u.Z * v.X - u.X * v.Z, u.X * v.Y - u.Y * v.X);
     }
 }
