@@ -316,7 +316,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             File.WriteAllText(fileName, new JsonObject { ["objects"] = objects }.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         }
 
-        internal BlockTableRecord FindBlock(string name) => All<BlockTableRecord>().FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase));
+        internal BlockTableRecord FindBlock(string name) => (BlockTableRecord)blocks.Find(name);
     }
 
     internal static class J
@@ -330,8 +330,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public abstract class SymbolTable : DBObject
     {
-        public bool Has(string name) => Records().Any(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
-        public ObjectId this[string name] => Records().FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? throw new AcEx("eKeyNotFound");
+        public bool Has(string name) => Find(name) != null;
+        public ObjectId this[string name] => Find(name)?.ObjectId ?? throw new AcEx("eKeyNotFound");
+        internal SymbolTableRecord Find(string name) => Records().FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
         public ObjectId Add(SymbolTableRecord record) => record.Db == null ? Db.Add(record) : record.ObjectId;
         internal abstract IEnumerable<SymbolTableRecord> Records();
     }
