@@ -599,6 +599,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return Vertices[i] + (Vertices[i + 1] - Vertices[i]) * (value - i);
         }
 
+        // The point of the polyline that, seen along the direction, lies closest to the given point.
+        public Point3d GetClosestPointTo(Point3d givenPoint, Vector3d direction, bool extend)
+        {
+            var n = direction * (1 / direction.Length);
+            Vector3d Flat(Vector3d w) => w - n * w.DotProduct(n);
+            return Enumerable.Range(0, Vertices.Count - 1).Select(i =>
+            {
+                Vector3d seg = Flat(Vertices[i + 1] - Vertices[i]), to = Flat(givenPoint - Vertices[i]);
+                double ss = seg.DotProduct(seg), t = ss == 0 ? 0 : Math.Clamp(to.DotProduct(seg) / ss, 0, 1);
+                return (pt: Vertices[i] + (Vertices[i + 1] - Vertices[i]) * t, off: (to - seg * t).Length);
+            }).OrderBy(c => c.off).First().pt;
+        }
+
         internal override void Save(JsonObject j) { base.Save(j); j["vertices"] = new JsonArray(Vertices.Select(p => (JsonNode)J.Of(p)).ToArray()); }
         internal override void Load(JsonObject j) { base.Load(j); Vertices.AddRange(j["vertices"].AsArray().Select(J.P3)); }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using SmartLib;
@@ -68,6 +69,38 @@ public class PressureTests : Drawing
         Assert.Equal(PressurePartType.Elbow, bend.PartType);
         Assert.Equal(bend.ObjectId, first.EndPartId);
         Assert.Equal(bend.ObjectId, second.StartPartId);
+    }
+
+    [Fact]
+    public void ToPressC3d_lays_a_pipe_run_with_an_arc_segment_at_the_polyline_vertices()
+    {
+        const string arcId = "W20241210000003";
+        using (var tr = Doc.Database.TransactionManager.StartTransaction())
+        {
+            var model = (BlockTableRecord)tr.GetObject(Doc.Database.CurrentSpaceId, OpenMode.ForWrite);
+            var block = ((BlockReference)tr.GetObject(SsGet("INSERT").GetObjectIds()[0], OpenMode.ForRead)).BlockTableRecord;
+            var valve = new BlockReference(new Point3d(200, 0, 0), block);
+            valve.XData = new ResultBuffer(new TypedValue(1001, "N" + arcId), new TypedValue(1000, "FAM:Water;[Gate Valve]"),
+                new TypedValue(1000, "SZE:150 mm"), new TypedValue(1000, "SCT:VALVE"), new TypedValue(1000, "NID:V8"));
+            model.AppendEntity(valve);
+            var pl = new Polyline();
+            pl.AddVertexAt(0, new Point2d(200, 0), 0.5, 0, 0);
+            pl.AddVertexAt(1, new Point2d(240, 0), 0, 0, 0);
+            pl.AddVertexAt(2, new Point2d(240, 30), 0, 0, 0);
+            pl.XData = new ResultBuffer(new[] { "FAM:Water;[PVC Pipe]", "SZE:150 mm", "DIA:160", "IL1:19.0", "IL2:18.7", "STA:" + valve.Handle, "END:" }
+                .Select(s => new TypedValue(1000, s)).Prepend(new TypedValue(1001, "P" + arcId)).ToArray());
+            model.AppendEntity(pl);
+        }
+        new SuPressure().SuToPressC3d(Args(arcId, "Arc Main", "1", "0", "1"));
+        var network = Get<PressurePipeNetwork>(SuPressure.GetPressureNwkIdByName("Arc Main"));
+        var parts = network.PipeRuns["PipeRun-1"].GetPartIds().Select(Get<PressurePart>).ToArray();
+        var (arc, bend, straight) = ((PressurePipe)parts[0], (PressureFitting)parts[1], (PressurePipe)parts[2]);
+        // the 3D line from (200,0) at 19.08 to (240,30) at 18.78; (240,0) projects to 0.64 of it
+        Near(new Point3d(200, 0, 19.08), arc.StartPoint);
+        Near(new Point3d(240, 0, 18.888), arc.EndPoint);
+        Near(new Point3d(240, 0, 18.888), bend.Position);
+        Near(new Point3d(240, 0, 18.888), straight.StartPoint);
+        Near(new Point3d(240, 30, 18.78), straight.EndPoint);
     }
 
     [Fact]

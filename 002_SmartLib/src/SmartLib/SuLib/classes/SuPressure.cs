@@ -606,8 +606,8 @@ namespace SmartLib
                                             mPoint = nInFitt;
                                         }
 
-                                        var xPont = tmpPl3.GetPointAtParameter(nInFitt);
-                                        var tVal = tmpPl3.GetPointAtParameter((nInFitt + mPoint) / 2).Z;
+                                        var xPont = tmpPl3.GetClosestPointTo(tmpPl.GetPointAtParameter(nInFitt), Vector3d.ZAxis, false);
+                                        var tVal = tmpPl3.GetClosestPointTo(tmpPl.GetPointAtParameter((nInFitt + mPoint) / 2), Vector3d.ZAxis, false).Z;
                                         cFitt.Position = new Point3d(xPont.X, xPont.Y, tVal);
                                     }
                                     else if (tPart is PressurePipe)
@@ -616,8 +616,8 @@ namespace SmartLib
                                         var stPa = tmpPl.GetParameterAtPoint(tmpPl.GetClosestPointTo(cPipe.StartPoint, false));
                                         var ndpA = tmpPl.GetParameterAtPoint(tmpPl.GetClosestPointTo(cPipe.EndPoint, false));
 
-                                        cPipe.StartPoint = tmpPl3.GetPointAtParameter(stPa);
-                                        cPipe.EndPoint = tmpPl3.GetPointAtParameter(ndpA);
+                                        cPipe.StartPoint = tmpPl3.GetClosestPointTo(tmpPl.GetPointAtParameter(stPa), Vector3d.ZAxis, false);
+                                        cPipe.EndPoint = tmpPl3.GetClosestPointTo(tmpPl.GetPointAtParameter(ndpA), Vector3d.ZAxis, false);
 
                                         mPoint = ndpA;
                                     }
