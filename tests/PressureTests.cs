@@ -75,20 +75,20 @@ public class PressureTests : Drawing
     public void ToPressC3d_lays_a_pipe_run_with_an_arc_segment_at_the_polyline_vertices()
     {
         const string arcId = "W20241210000003";
+        static ResultBuffer Xd(string app, params string[] items) =>
+            new(items.Select(s => new TypedValue(1000, s)).Prepend(new TypedValue(1001, app)).ToArray());
         using (var tr = Doc.Database.TransactionManager.StartTransaction())
         {
             var model = (BlockTableRecord)tr.GetObject(Doc.Database.CurrentSpaceId, OpenMode.ForWrite);
             var block = ((BlockReference)tr.GetObject(SsGet("INSERT").GetObjectIds()[0], OpenMode.ForRead)).BlockTableRecord;
             var valve = new BlockReference(new Point3d(200, 0, 0), block);
-            valve.XData = new ResultBuffer(new TypedValue(1001, "N" + arcId), new TypedValue(1000, "FAM:Water;[Gate Valve]"),
-                new TypedValue(1000, "SZE:150 mm"), new TypedValue(1000, "SCT:VALVE"), new TypedValue(1000, "NID:V8"));
+            valve.XData = Xd("N" + arcId, "FAM:Water;[Gate Valve]", "SZE:150 mm", "SCT:VALVE", "NID:V8");
             model.AppendEntity(valve);
             var pl = new Polyline();
             pl.AddVertexAt(0, new Point2d(200, 0), 0.5, 0, 0);
             pl.AddVertexAt(1, new Point2d(240, 0), 0, 0, 0);
             pl.AddVertexAt(2, new Point2d(240, 30), 0, 0, 0);
-            pl.XData = new ResultBuffer(new[] { "FAM:Water;[PVC Pipe]", "SZE:150 mm", "DIA:160", "IL1:19.0", "IL2:18.7", "STA:" + valve.Handle, "END:" }
-                .Select(s => new TypedValue(1000, s)).Prepend(new TypedValue(1001, "P" + arcId)).ToArray());
+            pl.XData = Xd("P" + arcId, "FAM:Water;[PVC Pipe]", "SZE:150 mm", "DIA:160", "IL1:19.0", "IL2:18.7", "STA:" + valve.Handle, "END:");
             model.AppendEntity(pl);
         }
         new SuPressure().SuToPressC3d(Args(arcId, "Arc Main", "1", "0", "1"));
