@@ -1,5 +1,8 @@
+using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
 
@@ -29,13 +32,32 @@ public class LoadShapefileVisibilityTests : Drawing
 
         string[] expected =
         {
-            "No,NAME, ID,WKT,x,y",
-            "0,Valve, 1,POINT Z (1.5 2.5 0),1.5,2.5",
-            "1,Main, 2,\"MULTILINESTRING Z ((0 0 0,10 0 0,10 5 0))\"",
-            "2,Plot, 3,\"POLYGON Z ((0 0 0,4 0 0,4 4 0,0 0 0))\"",
+            "No,NAME,ID,WKT,x,y",
+            "0,Valve,1,POINT Z (1.5 2.5 0),1.5,2.5",
+            "1,Main,2,\"MULTILINESTRING Z ((0 0 0,10 0 0,10 5 0))\"",
+            "2,Plot,3,\"POLYGON Z ((0 0 0,4 0 0,4 4 0,0 0 0))\"",
         };
         Assert.Equal(expected, File.ReadAllLines(Path.Combine(dir, "roads.csv")));
         Assert.Equal(expected, File.ReadAllLines(own));
+    }
+
+    [Fact]
+    public void Shp2csv_keeps_its_columns_under_a_comma_culture_for_a_value_with_a_comma_and_a_dbf_open_elsewhere()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName, dbf = Path.Combine(dir, "roads.dbf");
+        File.Copy(Path.Combine("data", "sample.shp"), Path.Combine(dir, "roads.shp"));
+        File.WriteAllBytes(dbf, Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine("data", "sample.dbf"))).Replace("Main", "M,in")));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            using (File.Open(dbf, FileMode.Open, FileAccess.Read, FileShare.Read))
+                SmartLib25.SuLspFuncs.SuShp2csv(Args(Path.Combine(dir, "roads.shp")));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+        var csv = File.ReadAllLines(Path.Combine(dir, "roads.csv"));
+        Assert.Equal("0,Valve,1,POINT Z (1.5 2.5 0),1.5,2.5", csv[1]);
+        Assert.Equal("1,\"M,in\",2,\"MULTILINESTRING Z ((0 0 0,10 0 0,10 5 0))\"", csv[2]);
     }
 
     [Fact]
@@ -71,5 +93,10 @@ public class LoadShapefileVisibilityTests : Drawing
 
         Assert.Equal(new object[] { -1 }, Values(SmartLib25.SuLspFuncs.SuSetViz(Args("G20241210000001", "Lid"))));
         Assert.All(NetworkG, h => Assert.Equal("Manhole", Visibility(h)));
+
+        // a dynamic block with no visibility property: an error, and its other property is left
+        Assert.ThrowsAny<Exception>(() => SmartLib25.SuLspFuncs.SuSetViz(Args("G20241210000009", 1)));
+        Assert.ThrowsAny<Exception>(() => SmartLib25.SuLspFuncs.SuSetViz(Args("G20241210000009", "Flipped")));
+        Assert.Equal("Not flipped", Visibility("24"));
     }
 }

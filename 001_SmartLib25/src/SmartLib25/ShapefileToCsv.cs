@@ -49,7 +49,7 @@ namespace SmartLib25
         {
             var x = br.ReadDouble();
             var y = br.ReadDouble();
-            return $"POINT Z ({x} {y} 0),{x},{y}";
+            return FormattableString.Invariant($"POINT Z ({x} {y} 0),{x},{y}");
         }
         private static string ReadPointZ(BinaryReader br)
         {
@@ -57,7 +57,7 @@ namespace SmartLib25
             var y = br.ReadDouble();
             var z = br.ReadDouble();
             var m = br.ReadDouble(); // M value
-            return $"POINT Z ({x} {y} {z}),{x},{y}";
+            return FormattableString.Invariant($"POINT Z ({x} {y} {z}),{x},{y}");
         }
 
         private static string ReadPolyline(BinaryReader br)
@@ -83,7 +83,7 @@ namespace SmartLib25
                 var end = i == numParts - 1 ? numPoints : partIndex[i + 1];
                 sb.Append("(");
                 for (int p = start; p < end; p++)
-                    sb.Append($"{xCoords[p]} {yCoords[p]} 0,");
+                    sb.Append(FormattableString.Invariant($"{xCoords[p]} {yCoords[p]} 0,"));
                 sb.Length--; // Remove trailing comma
                 sb.Append("),");
             }
@@ -124,7 +124,7 @@ namespace SmartLib25
                 var end = i == numParts - 1 ? numPoints : partIndex[i + 1];
                 sb.Append("(");
                 for (int p = start; p < end; p++)
-                    sb.Append($"{xCoords[p]} {yCoords[p]} {zCoords[p]},");
+                    sb.Append(FormattableString.Invariant($"{xCoords[p]} {yCoords[p]} {zCoords[p]},"));
                 sb.Length--; // Remove trailing comma
                 sb.Append("),");
             }
@@ -156,7 +156,7 @@ namespace SmartLib25
                 var end = i == numParts - 1 ? numPoints : partIndex[i + 1];
                 sb.Append("(");
                 for (int p = start; p < end; p++)
-                    sb.Append($"{xCoords[p]} {yCoords[p]} 0,");
+                    sb.Append(FormattableString.Invariant($"{xCoords[p]} {yCoords[p]} 0,"));
                 sb.Length--; // Remove trailing comma
                 sb.Append("),");
             }
@@ -194,7 +194,7 @@ namespace SmartLib25
                 var end = i == numParts - 1 ? numPoints : partIndex[i + 1];
                 sb.Append("(");
                 for (int p = start; p < end; p++)
-                    sb.Append($"{xCoords[p]} {yCoords[p]} {zCoords[p]},");
+                    sb.Append(FormattableString.Invariant($"{xCoords[p]} {yCoords[p]} {zCoords[p]},"));
                 sb.Length--; // Remove trailing comma
                 sb.Append("),");
             }

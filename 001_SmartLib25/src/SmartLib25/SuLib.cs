@@ -22,7 +22,7 @@ namespace SmartLib25
             List<string> returntable = new List<string>();
 
             // Read DBF file
-            using (BinaryReader reader = new BinaryReader(File.Open(dbffn, FileMode.Open)))
+            using (BinaryReader reader = new BinaryReader(File.Open(dbffn, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 // Read DBF header
                 byte version = reader.ReadByte();
@@ -54,7 +54,7 @@ namespace SmartLib25
                     fields.Add((fieldName, fieldType, fieldLength));
                 }
                 // add a row for header
-                returntable.Add("No" + "," + string.Join(", ", fields.Select(x => x.Name)));
+                returntable.Add("No" + "," + string.Join(",", fields.Select(x => x.Name)));
                 // Read records
                 for (int i = 0; i < recordCount; i++)
                 {
@@ -72,7 +72,7 @@ namespace SmartLib25
                     }
 
                     # region LOG record
-                    returntable.Add($"{i},{string.Join(", ", record.Select(kv => kv.Value ?? ""))}");
+                    returntable.Add($"{i},{string.Join(",", record.Select(kv => kv.Value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? kv.Value : "\"" + kv.Value.Replace("\"", "\"\"") + "\""))}");
                     records.Add(record);
                     #endregion
 
@@ -148,7 +148,7 @@ namespace SmartLib25
                     }
                 }
             }
-            return cnt;
+            return -1;
         }
 
         /// <summary>

@@ -794,7 +794,7 @@ namespace SmartLib
                     }
                 }
             }
-            return pno;
+            return -1;
         }
 
         public static bool SetDynProp(BlockReference brBlk, string sPropName, object sPropValue)

@@ -54,13 +54,13 @@ public static class ShapefileToCsv
     static string ReadPoint(BinaryReader br)
     {
         double x = br.ReadDouble(), y = br.ReadDouble();
-        return $"POINT Z ({x} {y} 0),{x},{y}";          // 无 Z 时给个 0
+        return FormattableString.Invariant($"POINT Z ({x} {y} 0),{x},{y}");          // 无 Z 时给个 0
     }
     static string ReadPointZ(BinaryReader br)
     {
         double x = br.ReadDouble(), y = br.ReadDouble(),
                z = br.ReadDouble(), _m = br.ReadDouble();
-        return $"POINT Z ({x} {y} {z}),{x},{y}";
+        return FormattableString.Invariant($"POINT Z ({x} {y} {z}),{x},{y}");
     }
     static string ReadPolyline(BinaryReader br)
     {
@@ -93,7 +93,7 @@ public static class ShapefileToCsv
             sb.Append("(");
             for (int j = startIdx; j < endIdx; j++)
             {
-                sb.Append($"{xs[j]} {ys[j]} 0,");
+                sb.Append(FormattableString.Invariant($"{xs[j]} {ys[j]} 0,"));
             }
 
             sb.Length--;
@@ -139,7 +139,7 @@ public static class ShapefileToCsv
             sb.Append("(");
             for (int j = startIdx; j < endIdx; j++)
             {
-                sb.Append($"{xs[j]} {ys[j]} {zs[j]},");
+                sb.Append(FormattableString.Invariant($"{xs[j]} {ys[j]} {zs[j]},"));
             }
 
             sb.Length--;
@@ -178,7 +178,7 @@ public static class ShapefileToCsv
             sb.Append("(");
             for (int j = startIdx; j < endIdx; j++)
             {
-                sb.Append($"{xs[j]} {ys[j]} 0,");
+                sb.Append(FormattableString.Invariant($"{xs[j]} {ys[j]} 0,"));
             }
 
             sb.Length--;
@@ -224,7 +224,7 @@ public static class ShapefileToCsv
             sb.Append("(");
             for (int j = startIdx; j < endIdx; j++)
             {
-                sb.Append($"{xs[j]} {ys[j]} {zs[j]},");
+                sb.Append(FormattableString.Invariant($"{xs[j]} {ys[j]} {zs[j]},"));
             }
 
             sb.Length--;
