@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using SmartLib;
@@ -63,6 +64,23 @@ public class GravityTests : Drawing
         Build();
         Assert.DoesNotContain(All<Structure>("AECC_STRUCTURE"), s => s.Name == "MH4");
         Assert.Equal(2, All<Pipe>("AECC_PIPE").Length);
+        Assert.Contains("Problem nodes: 23 (", Out.ToString());
+    }
+
+    [Fact]
+    public void ToC3d_builds_nodes_only_or_pipes_only_and_tells_what_it_cannot_join_build_or_convert()
+    {
+        new SuGravity().SuToC3d(Args("G20241210000009", "Nodes", "1", "0", "1"));
+        Assert.Equal("MH9", All<Structure>("AECC_STRUCTURE").Single().Name);
+
+        new SuGravity().SuToC3d(Args("G20241210000008", "Pipes", "1", "0", "1"));
+        var pipe = All<Pipe>("AECC_PIPE").Single();
+        Assert.Equal(("Sewer 8", "S8", ObjectId.Null), (pipe.Name, pipe.Description, pipe.StartStructureId));
+        Assert.Contains("Pipe 32: node not found", Out.ToString());
+        Assert.Contains("Problem with pipe 33", Out.ToString());
+
+        new SuGravity().SuToC3d(Args("G20241210000007", "Level", "1", "0", "1"));
+        Assert.Matches("\nError: .*n/a", Out.ToString());
     }
 
     [Fact]

@@ -116,6 +116,14 @@ public class PressureTests : Drawing
     }
 
     [Fact]
+    public void ToPressC3d_builds_a_network_of_pipes_only()
+    {
+        new SuPressure().SuToPressC3d(Args("W20241210000005", "Pipes", "1", "0", "1"));
+        Assert.Equal("Main 5", Pipes.Single().Name);
+        Assert.EndsWith("...Done.", Out.ToString());
+    }
+
+    [Fact]
     public void ToPressC3d_needs_five_arguments()
     {
         Assert.Throws<ArgumentException>(() => new SuPressure().SuToPressC3d(Args(Id, "Water Main", "1", "0")));

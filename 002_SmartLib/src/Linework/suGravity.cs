@@ -272,15 +272,15 @@ namespace SmartLib
                     }
                     SelectionSet pipeselection = GetPipes(sLabelClassName);
                     SelectionSet nodeselection = GetNodes(sLabelClassName);
-                    ObjectIdCollection iPipebject = new ObjectIdCollection(pipeselection.GetObjectIds());
-                    ObjectIdCollection iNodeobject = new ObjectIdCollection(nodeselection.GetObjectIds());
+                    ObjectIdCollection iPipebject = new ObjectIdCollection(pipeselection?.GetObjectIds() ?? new ObjectId[0]);
+                    ObjectIdCollection iNodeobject = new ObjectIdCollection(nodeselection?.GetObjectIds() ?? new ObjectId[0]);
 
 
                     Autodesk.Civil.DatabaseServices.Styles.PartsListCollection myplset = civDoc.Styles.PartsListSet;
 
                     Autodesk.AutoCAD.Runtime.ProgressMeter pmeter = new Autodesk.AutoCAD.Runtime.ProgressMeter();
                     pmeter.Start("Done so far");
-                    pmeter.SetLimit(pipeselection.Count + nodeselection.Count);
+                    pmeter.SetLimit(iPipebject.Count + iNodeobject.Count);
 
                     Autodesk.Civil.DatabaseServices.Network Mynetwork = tr.GetObject(networkId,OpenMode.ForWrite) as Autodesk.Civil.DatabaseServices.Network;
 
@@ -304,7 +304,7 @@ namespace SmartLib
                     List<string> problemNodes = new List<string>();
 
                     ed.WriteMessage("\nProcessing Nodes..");
-                    foreach (ObjectId id in nodeselection.GetObjectIds())
+                    foreach (ObjectId id in iNodeobject)
                     {
 
                         pmeter.MeterProgress();
@@ -389,18 +389,19 @@ namespace SmartLib
                                     { node.Name = spNID; }
                                 }
                             }
-                            catch
+                            catch (System.Exception ex)
                             {
-
+                                problemNodes.Add(id.Handle + " (" + ex.Message + ")");
                             }
                         }
                     }
 
+                    if (problemNodes.Count > 0) ed.WriteMessage("\nProblem nodes: {0} ", string.Join(", ", problemNodes));
                     if (emptyLevelFound) { ed.WriteMessage("...Done but some nodes have no Cover Levels! 0 level used."); }
                     else { ed.WriteMessage("...Done:"); }
                     ed.WriteMessage("\nProcessing Pipes..");
 
-                    foreach (ObjectId id in pipeselection.GetObjectIds())
+                    foreach (ObjectId id in iPipebject)
                     {
                         pmeter.MeterProgress();
                         Polyline polyline = tr.GetObject(id, OpenMode.ForRead) as Polyline;
@@ -523,8 +524,8 @@ namespace SmartLib
                                 Autodesk.Civil.DatabaseServices.Pipe pipe = tr.GetObject(newPipeId, OpenMode.ForWrite) as Autodesk.Civil.DatabaseServices.Pipe;
                                 try
                                 {
-                                    ObjectId startnodeId = nodedictionary[datadictionary["STA"]];
-                                    ObjectId endnodeId = nodedictionary[datadictionary["END"]];
+                                    ObjectId startnodeId = nodedictionary.GetValueOrDefault(datadictionary.GetValueOrDefault("STA", ""));
+                                    ObjectId endnodeId = nodedictionary.GetValueOrDefault(datadictionary.GetValueOrDefault("END", ""));
                                     ObjectId midnodeId = newPipeId;
 
                                     switch (sNetworkLabelstyle)
@@ -550,8 +551,9 @@ namespace SmartLib
 
 
                                     
-                                    if (js == 0) pipe.ConnectToStructure(Autodesk.Civil.DatabaseServices.ConnectorPositionType.Start, startnodeId,false );
-                                    if (js == numberOfSections - 1) pipe.ConnectToStructure(Autodesk.Civil.DatabaseServices.ConnectorPositionType.End, endnodeId,false);
+                                    if (js == 0 && (startnodeId == ObjectId.Null || endnodeId == ObjectId.Null)) ed.WriteMessage("\nPipe {0}: node not found, left unconnected", polyline.Handle);
+                                    if (js == 0 && startnodeId != ObjectId.Null) pipe.ConnectToStructure(Autodesk.Civil.DatabaseServices.ConnectorPositionType.Start, startnodeId,false );
+                                    if (js == numberOfSections - 1 && endnodeId != ObjectId.Null) pipe.ConnectToStructure(Autodesk.Civil.DatabaseServices.ConnectorPositionType.End, endnodeId,false);
                                 }
                                 catch
                                 {
@@ -559,9 +561,9 @@ namespace SmartLib
                                 }
                             }
                         }
-                        catch
+                        catch (System.Exception ex)
                         {
-
+                            ed.WriteMessage("\nProblem with pipe {0}: {1}", polyline.Handle, ex.Message);
                         }
                     }
 
@@ -572,9 +574,9 @@ namespace SmartLib
                     tr.Dispose();
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
-
+                ed.WriteMessage("\nError: {0}", ex.Message);
             }
             try
             {

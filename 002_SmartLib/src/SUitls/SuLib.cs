@@ -431,7 +431,7 @@ namespace SmartLib
             Transaction tr = db.TransactionManager.StartTransaction();
             using (tr)
             {
-                foreach (ObjectId o in ss.GetObjectIds())
+                foreach (ObjectId o in ss?.GetObjectIds() ?? new ObjectId[0])
                 {
                     Polyline op = (Polyline)tr.GetObject(o, OpenMode.ForRead);
                     if (maxLen < op.Length) maxLen = op.Length;
@@ -1029,7 +1029,7 @@ namespace SmartLib
             SelectionSet ss = SuLib.SsGet("X", appNP.Substring(0, 1) == "P" ? "LWPOLYLINE" : "INSERT", appNP);
             string sz = appNP.Substring(0, 1) == "P" ? "BWD" : "WID";
             List<string> grpz = new List<string>();
-            foreach (ObjectId o in ss.GetObjectIds())
+            foreach (ObjectId o in ss?.GetObjectIds() ?? new ObjectId[0])
             {
                 Dictionary<string, string> ndXdata = SuLib.GetXdata(o, appNP);
                 if (!ndXdata.TryGetValue("DIA", out string dia))
@@ -1392,17 +1392,14 @@ namespace SmartLib
                     return false;
                 }
 
-                if (!EraseBlkRef(blkId))
-                {
-                    return false;
-                }
+                EraseBlkRef(blkId); // false when the block has no references to erase
 
                 if (!EraseBlkTblRec(blkId))
                 {
                     return false;
                 }
             }
-            catch { }
+            catch { return false; }
             return true;
         }
 

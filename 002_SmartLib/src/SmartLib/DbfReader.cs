@@ -16,6 +16,7 @@ public static class DbfReader
         int recordCount = br.ReadInt32();
         int headerLen = br.ReadInt16();
         int recordLen = br.ReadInt16();
+        br.ReadBytes(20); // reserved
         int fieldCount = (headerLen - 33) / 32;
         var fieldNames = new List<string>();
         var fieldLengths = new List<int>();
@@ -25,7 +26,7 @@ public static class DbfReader
             char _type = (char)br.ReadByte();
             _ = br.ReadInt32(); // address
             int length = br.ReadByte();
-            br.ReadBytes(14); // skip
+            br.ReadBytes(15); // skip
             fieldNames.Add(name);
             fieldLengths.Add(length);
         }

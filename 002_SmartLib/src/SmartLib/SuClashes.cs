@@ -280,6 +280,7 @@ namespace SmartLib
                 ObjectId nO = SuLib.LwUpOneNodeTS(Nod, nodNwId, tx);
                 if (nO == ObjectId.Null) return false;
                 ObjectId pO = SuLib.LwUpOneTS(Pip, pipNwId, tx);
+                if (pO == ObjectId.Null) return false;
 
                 Polyline3d node = tx.GetObject(nO, OpenMode.ForRead) as Polyline3d;
                 Polyline3d pipe = tx.GetObject(pO, OpenMode.ForRead) as Polyline3d;

@@ -464,12 +464,12 @@ namespace SmartLib
                     }
                     SelectionSet ss = SuGravity.GetPipes(mySu);
                     SelectionSet nn = SuGravity.GetNodes(mySu);
-                    ObjectIdCollection myIDsP = new ObjectIdCollection(ss.GetObjectIds());
-                    ObjectIdCollection myIDsN = new ObjectIdCollection(nn.GetObjectIds());
+                    ObjectIdCollection myIDsP = new ObjectIdCollection(ss?.GetObjectIds() ?? new ObjectId[0]);
+                    ObjectIdCollection myIDsN = new ObjectIdCollection(nn?.GetObjectIds() ?? new ObjectId[0]);
                     var PPs = acc3doc.Styles.GetPressurePartLists();
                     var pMeter = new ProgressMeter();
                     pMeter.Start("Done so far");
-                    pMeter.SetLimit(ss.Count + nn.Count);
+                    pMeter.SetLimit(myIDsP.Count + myIDsN.Count);
 
                     PressurePipeNetwork pNwk = tr.GetObject(nwkId, OpenMode.ForWrite) as PressurePipeNetwork;
 
@@ -492,7 +492,7 @@ namespace SmartLib
                     ed.WriteMessage("\nProcessing Pipes..");
 
                     int prCount = 0;
-                    foreach (ObjectId plId in ss.GetObjectIds())
+                    foreach (ObjectId plId in myIDsP)
                     {
                         pMeter.MeterProgress();
                         var tmpPl = tr.GetObject(plId, OpenMode.ForRead) as Polyline;
@@ -698,7 +698,7 @@ namespace SmartLib
                     // CASTING STRUCTURE!
                     var hndlPipe = new Dictionary<string, ObjectId>();
                     ed.WriteMessage("\nProcessing Nodes..None");
-                    foreach (ObjectId stId in nn.GetObjectIds())
+                    foreach (ObjectId stId in myIDsN)
                     {
                         pMeter.MeterProgress();
                         BlockReference tmpSt = tr.GetObject(stId, OpenMode.ForRead) as BlockReference;
