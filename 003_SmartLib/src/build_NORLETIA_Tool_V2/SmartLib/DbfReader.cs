@@ -18,6 +18,7 @@ namespace SmartLib
             int recordCount = br.ReadInt32();
             short headerLength = br.ReadInt16();
             short recordLength = br.ReadInt16();
+            br.ReadBytes(20); // skip reserved bytes
 
             int fieldCount = (headerLength - 33) / 32;
             var fieldNames = new List<string>();
@@ -30,7 +31,7 @@ namespace SmartLib
                 char type = (char)br.ReadByte();
                 br.ReadInt32(); // skip field address
                 int length = br.ReadByte();
-                br.ReadBytes(14); // skip remaining bytes
+                br.ReadBytes(15); // skip decimal count and remaining bytes
                 fieldNames.Add(name);
                 fieldLengths.Add(length);
             }
