@@ -13,18 +13,6 @@ using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
 using AcEx = Autodesk.AutoCAD.Runtime.Exception;
 
-namespace Autodesk.Civil
-{
-    // Stand-in: keeps the namespace that SmartLib imports; SmartLib calls nothing in it.
-    public static class NamespaceAnchor { }
-}
-
-namespace Autodesk.Civil.Settings
-{
-    // Stand-in: keeps the namespace that SmartLib imports; SmartLib calls nothing in it.
-    public static class NamespaceAnchor { }
-}
-
 namespace Autodesk.Civil.ApplicationServices
 {
     public static class CivilApplication

@@ -1,11 +1,11 @@
- using System;
+using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using DocFormatter = Autodesk.AutoCAD.ApplicationServices.Core;
+using Acad = Autodesk.AutoCAD.ApplicationServices.Core;
 
 namespace SmartLib
 {
@@ -14,8 +14,8 @@ namespace SmartLib
         // ********************************************************
         public static void NwkXnwk(string nwkId1, string nwknam1, string nwkId2, string nwknam2, double minClear, bool doNodeX)
         {
-            Editor ed = DocFormatter.Application.DocumentManager.MdiActiveDocument.Editor;
-            Database db = DocFormatter.Application.DocumentManager.MdiActiveDocument.Database;
+            Editor ed = Acad.Application.DocumentManager.MdiActiveDocument.Editor;
+            Database db = Acad.Application.DocumentManager.MdiActiveDocument.Database;
             SelectionSet C1 = SuLib.SsGet("X", "LWPOLYLINE", "P" + nwkId1);
             SelectionSet C2 = SuLib.SsGet("X", "LWPOLYLINE", "P" + nwkId2);
             SelectionSet C1n = SuLib.SsGet("X", "INSERT", "N" + nwkId1);
@@ -183,7 +183,7 @@ namespace SmartLib
         // ********************************************************
         public static bool PxP(ObjectId oPl1, ObjectId oPl2, string nwkId1, string nwkName1, string nwkId2, string nwkName2, double outRad1, double outRad2, double minClear)
         {
-            Document mdiActiveDocument = DocFormatter.Application.DocumentManager.MdiActiveDocument;
+            Document mdiActiveDocument = Acad.Application.DocumentManager.MdiActiveDocument;
             Database database = mdiActiveDocument.Database;
             Editor ed = mdiActiveDocument.Editor;
 
@@ -267,7 +267,7 @@ namespace SmartLib
         // ********************************************************
         public static bool NxP(ObjectId Nod, ObjectId Pip, string nodNwId, string nodNwName, string pipNwId, string PipNwName, double nodRad, double pipRad, double minClear)
         {
-            Document mdiActiveDocument = DocFormatter.Application.DocumentManager.MdiActiveDocument;
+            Document mdiActiveDocument = Acad.Application.DocumentManager.MdiActiveDocument;
             Database database = mdiActiveDocument.Database;
 
             string bName = Suvar.SUX01;
@@ -320,7 +320,7 @@ namespace SmartLib
         // ********************************************************
         public static bool NxN(ObjectId Nod1, ObjectId Nod2, string nodNwId1, string nw1nm, string nodNwId2, string nw2nm, double nRad1, double nRad2, double minClear)
         {
-            Document mdiActiveDocument = DocFormatter.Application.DocumentManager.MdiActiveDocument;
+            Document mdiActiveDocument = Acad.Application.DocumentManager.MdiActiveDocument;
             Database database = mdiActiveDocument.Database;
 
             string bName = Suvar.SUX01;
@@ -376,8 +376,8 @@ namespace SmartLib
         // ********************************************************
         public static SelectionSet GetNearPipeZ2Node(ObjectId oNodId, string nwkid, double margin)
         {
-            Editor ed = DocFormatter.Application.DocumentManager.MdiActiveDocument.Editor;
-            Database db = DocFormatter.Application.DocumentManager.MdiActiveDocument.Database;
+            Editor ed = Acad.Application.DocumentManager.MdiActiveDocument.Editor;
+            Database db = Acad.Application.DocumentManager.MdiActiveDocument.Database;
             try
             {
                 Transaction tx = db.TransactionManager.StartTransaction();
@@ -412,8 +412,8 @@ namespace SmartLib
         // ********************************************************
         public static SelectionSet GetNearNodeZ(ObjectId oNode, string nwkid, double margin)
         {
-            Editor ed = DocFormatter.Application.DocumentManager.MdiActiveDocument.Editor;
-            Database db = DocFormatter.Application.DocumentManager.MdiActiveDocument.Database;
+            Editor ed = Acad.Application.DocumentManager.MdiActiveDocument.Editor;
+            Database db = Acad.Application.DocumentManager.MdiActiveDocument.Database;
             Transaction tx = db.TransactionManager.StartTransaction();
             using (tx)
             {
@@ -441,8 +441,8 @@ namespace SmartLib
         // ********************************************************
         public static SelectionSet GetNearPipes2PipesZ(ObjectId lwPipe, string nwkid, double margin)
         {
-            Editor ed = DocFormatter.Application.DocumentManager.MdiActiveDocument.Editor;
-            Database db = DocFormatter.Application.DocumentManager.MdiActiveDocument.Database;
+            Editor ed = Acad.Application.DocumentManager.MdiActiveDocument.Editor;
+            Database db = Acad.Application.DocumentManager.MdiActiveDocument.Database;
             Transaction tx = db.TransactionManager.StartTransaction();
             using (tx)
             {
@@ -471,8 +471,8 @@ namespace SmartLib
         // ********************************************************
         public static SelectionSet GetNearPipes2Pipe(ObjectId lwPipe, string nwkid, double margin)
         {
-            Editor ed = DocFormatter.Application.DocumentManager.MdiActiveDocument.Editor;
-            Database db = DocFormatter.Application.DocumentManager.MdiActiveDocument.Database;
+            Editor ed = Acad.Application.DocumentManager.MdiActiveDocument.Editor;
+            Database db = Acad.Application.DocumentManager.MdiActiveDocument.Database;
             Transaction tx = db.TransactionManager.StartTransaction();
             using (tx)
             {
@@ -505,8 +505,8 @@ namespace SmartLib
         // ********************************************************
         public static Point3dCollection CurveXcurve(ObjectId c1, ObjectId c2)
         {
-            Editor ed = DocFormatter.Application.DocumentManager.MdiActiveDocument.Editor;
-            Database db = DocFormatter.Application.DocumentManager.MdiActiveDocument.Database;
+            Editor ed = Acad.Application.DocumentManager.MdiActiveDocument.Editor;
+            Database db = Acad.Application.DocumentManager.MdiActiveDocument.Database;
             Point3dCollection returnValue = new Point3dCollection();
             try
             {
@@ -532,7 +532,7 @@ namespace SmartLib
         // ********************************************************
         public static List<Tuple<ObjectId, double, double, double, double, double, double>> GetPPxLw(ObjectId oRefP, ObjectId oXngP, string app)
         {
-            Document mdiActiveDocument = DocFormatter.Application.DocumentManager.MdiActiveDocument;
+            Document mdiActiveDocument = Acad.Application.DocumentManager.MdiActiveDocument;
             Database database = mdiActiveDocument.Database;
             Point3dCollection retPoints = CurveXcurve(oRefP, oXngP);
             List<Tuple<ObjectId, double, double, double, double, double, double>> cln =
