@@ -137,9 +137,9 @@ namespace SmartLib
                     foreach (TypedValue tv in tvs)
                     {
                         DxfCode code = (DxfCode)tv.TypeCode;
-                        switch ((int)code)
+                        switch (code)
                         {
-                            case 1000:
+                            case DxfCode.ExtendedDataAsciiString:
                                 string sv = (string)tv.Value;
                                 string key = sv.Substring(0, 3);
                                 string val = sv.Substring(4);
@@ -173,7 +173,7 @@ namespace SmartLib
                     while (enRb.MoveNext())
                     {
                         TypedValue td = enRb.Current;
-                        if (td.TypeCode == 1001 && Utils.WcMatchEx((string)td.Value, "[AKNPV]@##############", false))
+                        if (td.TypeCode == (int)DxfCode.ExtendedDataRegAppName && Utils.WcMatchEx((string)td.Value, "[AKNPV]@##############", false))
                         {
                             return (string)td.Value;
                         }
@@ -206,7 +206,7 @@ namespace SmartLib
                     while (enRb.MoveNext())
                     {
                         TypedValue td = enRb.Current;
-                        if (td.TypeCode == 1001 )
+                        if (td.TypeCode == (int)DxfCode.ExtendedDataRegAppName )
                         {
                             apl.Add(td.Value.ToString());
                         }
@@ -370,7 +370,7 @@ namespace SmartLib
                         string aValue;
                         if (xdlist.TryGetValue(aKey, out aValue))
                         {
-                            okrb.Add(new TypedValue(1000, aKey + ":" + aValue));
+                            okrb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, aKey + ":" + aValue));
                         }
                         else
                         {

@@ -559,7 +559,7 @@ namespace SmartLib
                             var szeWid = Convert.ToDouble(tSze.GetProperty(PressurePartContextType.WallThickness));
                             var inv1 = Convert.ToDouble(xdict["IL1"]);
                             var inv2 = Convert.ToDouble(xdict["IL2"]);
-                            var offSet = (szeOD * .0005) - (szeWid * .001);
+                            var offSet = (szeOD * .0005) - (szeWid * Suvar.UUS2B);
                             var inVert1 = inv1 + offSet;
                             var inVert2 = inv2 + offSet;
                             var eplcas = tmpPl.EndParam;

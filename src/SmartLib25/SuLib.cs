@@ -87,9 +87,9 @@ namespace SmartLib25
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
             TypedValue[] filterlist = new TypedValue[3]
      {
-                        new TypedValue(0, types),
-                        new TypedValue(-3),
-                        new TypedValue(1001, xdApp)
+                        new TypedValue((int)DxfCode.Start, types),
+                        new TypedValue((int)DxfCode.XDataStart),
+                        new TypedValue((int)DxfCode.ExtendedDataRegAppName, xdApp)
      };
             SelectionFilter filter = new SelectionFilter(filterlist);
 
