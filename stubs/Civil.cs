@@ -96,8 +96,6 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         internal string Shape;
         public string Name { get; set; }
         public DomainType Domain { get; set; }
-        public SweptShapeType SweptShape => Domain == DomainType.Pipe ? Enum.Parse<SweptShapeType>(Shape ?? "Undefined") : SweptShapeType.Undefined;
-        public BoundingShapeType BoundingShape => Domain == DomainType.Structure ? Enum.Parse<BoundingShapeType>(Shape ?? "Undefined") : BoundingShapeType.Undefined;
         public int PartSizeCount => Sizes.Count;
         public ObjectId this[int index] => Sizes[index].ObjectId;
         public ObjectId this[string sizeName] => Sizes.FirstOrDefault(s => s.Name == sizeName)?.ObjectId ?? throw new ArgumentException("No part size " + sizeName);
@@ -139,8 +137,6 @@ namespace Autodesk.Civil.DatabaseServices.Styles
 namespace Autodesk.Civil.DatabaseServices
 {
     public enum DomainType { Pipe = 1, Structure = 2 }
-    public enum SweptShapeType { Undefined = 0, Circular, Elliptical, EggShaped, Rectangular }
-    public enum BoundingShapeType { Undefined = 0, Cylinder, Box, Sphere }
     public enum PartContextType { Undefined = 0, WidthOrDiameter, Height, WallThickness }
     public enum ConnectorPositionType { Start = 0, End = 1 }
 

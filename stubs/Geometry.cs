@@ -41,18 +41,8 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d ProjectTo(Vector3d normal, Vector3d direction) => throw new NotSupportedException();
     }
 
-    public struct CoordinateSystem3d
-    {
-        public Point3d Origin;
-        public Vector3d Xaxis, Yaxis, Zaxis;
-    }
-
     public struct Matrix3d
     {
-        // The stand-in knows only the world coordinate system.
-        public static Matrix3d Identity => new Matrix3d();
-        public CoordinateSystem3d CoordinateSystem3d =>
-            new CoordinateSystem3d { Origin = Point3d.Origin, Xaxis = Vector3d.XAxis, Yaxis = new Vector3d(0, 1, 0), Zaxis = Vector3d.ZAxis };
         public static Matrix3d PlaneToWorld(Plane plane) => throw new NotSupportedException();
         public static Matrix3d PlaneToWorld(Vector3d normal) => throw new NotSupportedException();
         public static Matrix3d Displacement(Vector3d v) => throw new NotSupportedException();

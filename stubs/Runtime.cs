@@ -264,8 +264,6 @@ namespace Autodesk.AutoCAD.EditorInput
             Output.Write(parameter == null || parameter.Length == 0 ? message : string.Format(message, parameter));
         }
 
-        public Matrix3d CurrentUserCoordinateSystem => Matrix3d.Identity;
-
         public PromptSelectionResult SelectAll(SelectionFilter filter)
         {
             ObjectId[] ids = doc.Database.ModelEntities().Where(e => filter == null || filter.Matches(e)).Select(e => e.ObjectId).ToArray();

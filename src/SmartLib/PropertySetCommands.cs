@@ -244,7 +244,6 @@ namespace SmartLib
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
             Editor ed = doc.Editor;
-            ResultBuffer rb = new ResultBuffer();
             TypedValue[] values = args.AsArray();
 
             string hand = (string)values[0].Value;
@@ -280,7 +279,6 @@ namespace SmartLib
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
             Editor ed = doc.Editor;
-            ResultBuffer rb = new ResultBuffer();
             TypedValue[] values = args.AsArray();
 
             string hand = (string)values[0].Value;
@@ -389,7 +387,6 @@ namespace SmartLib
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
             Editor ed = doc.Editor;
-            ResultBuffer rb = new ResultBuffer();
             TypedValue[] values = args.AsArray();
 
             string hand = (string)values[0].Value;

@@ -67,11 +67,10 @@ namespace SmartLib
         public static List<string> GetNetworks()
         {
             CivilDocument civDoc = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument;
-            ObjectIdCollection testobj = null;
             List<string> networklist = new List<string>();
             using (Transaction tr = Application.DocumentManager.MdiActiveDocument.Database.TransactionManager.StartTransaction())
             {
-                testobj = civDoc.GetPipeNetworkIds();
+                ObjectIdCollection testobj = civDoc.GetPipeNetworkIds();
                 if (!(testobj == null || testobj.Count < 1))
                 {
                     foreach (ObjectId id in testobj)
@@ -90,8 +89,7 @@ namespace SmartLib
 
             using (Transaction tr = Application.DocumentManager.MdiActiveDocument.Database.TransactionManager.StartTransaction())
             {
-                ObjectIdCollection testobj = null;
-                testobj = civDoc.GetPipeNetworkIds();
+                ObjectIdCollection testobj = civDoc.GetPipeNetworkIds();
                 if (testobj == null)
                 {
                     return ObjectId.Null;
@@ -178,17 +176,14 @@ namespace SmartLib
                                     PartIds = MyPartsList.GetPartFamilyIdsByDomain(Autodesk.Civil.DatabaseServices.DomainType.Structure);
                                 }
 
-                                System.Collections.IList PartList = PartIds;
-
-                                for (int i = 0; i < PartList.Count; i++)
+                                for (int i = 0; i < PartIds.Count; i++)
                                 {
-                                    ObjectId pid = (ObjectId)PartList[i];
+                                    ObjectId pid = PartIds[i];
                                     Autodesk.Civil.DatabaseServices.Styles.PartFamily MyWorkingObject = tr.GetObject(pid, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Styles.PartFamily;
 
                                     if (MyWorkingObject.Domain == Autodesk.Civil.DatabaseServices.DomainType.Pipe)
                                     {
 
-                                        Autodesk.Civil.DatabaseServices.SweptShapeType wobshape = MyWorkingObject.SweptShape;
                                         int wobpcount = MyWorkingObject.PartSizeCount;
                                         string wobname = MyWorkingObject.Name;
                                         rsbf.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, "[" + wobname + "]"));
@@ -204,7 +199,6 @@ namespace SmartLib
 
                                     else
                                     {
-                                        Autodesk.Civil.DatabaseServices.BoundingShapeType wobshape = MyWorkingObject.BoundingShape;
                                         int wobpcount = MyWorkingObject.PartSizeCount;
                                         string wobname = MyWorkingObject.Name;
                                         rsbf.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, "[" + wobname + "]"));
@@ -264,7 +258,6 @@ namespace SmartLib
                     {
                         ed.WriteMessage("\nCreating network {0}", sNetworkName);
                         networkId = Autodesk.Civil.DatabaseServices.Network.Create(Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument, ref sNetworkName);
-                        bool exists = false;
                     }
                     else
                     {
@@ -290,8 +283,7 @@ namespace SmartLib
                         return;
                     }
 
-                    ObjectIdCollection sysnwks = null;
-                    sysnwks = civDoc.GetPipeNetworkIds();
+                    ObjectIdCollection sysnwks = civDoc.GetPipeNetworkIds();
                     if (sysnwks == null)
                     {
 
@@ -526,7 +518,6 @@ namespace SmartLib
                                 {
                                     ObjectId startnodeId = nodedictionary.GetValueOrDefault(datadictionary.GetValueOrDefault("STA", ""));
                                     ObjectId endnodeId = nodedictionary.GetValueOrDefault(datadictionary.GetValueOrDefault("END", ""));
-                                    ObjectId midnodeId = newPipeId;
 
                                     switch (sNetworkLabelstyle)
 

@@ -34,10 +34,8 @@ namespace SmartLib
                         
                         // Create a point collection to hold the 3D 
                         // points created by the sample
-                        Point3dCollection sampledPoints = new Point3dCollection();
-                        
                         // Call the SampleElevations function
-                        sampledPoints = myTin.SampleElevations(curv);
+                        Point3dCollection sampledPoints = myTin.SampleElevations(curv);
                         if (sampledPoints.Count != 0)
                         {
                             return sampledPoints;
@@ -667,7 +665,6 @@ namespace SmartLib
                 && dn.TryGetValue("CVL", out string cvl) && cvl != "" 
                 && dn.TryGetValue("SMP", out string smp))
             {
-                double lowestLev = 1E8;
                 double cpVl;
                 if (!double.TryParse(cvl, out cpVl))
                   return ObjectId.Null;
@@ -676,7 +673,7 @@ namespace SmartLib
                 if (!double.TryParse(smp, out smpD))
                    smpD = 0;
                 //----------------------------------
-                lowestLev = LowestLevel(oNod, nwrkId, cpphr, smpD, false);
+                double lowestLev = LowestLevel(oNod, nwrkId, cpphr, smpD, false);
                 if (lowestLev == -1E8) return ObjectId.Null;
 
                 if (lowestLev >= cpVl) return ObjectId.Null;

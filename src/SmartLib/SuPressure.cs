@@ -39,21 +39,21 @@ namespace SmartLib
                     foreach (ObjectId id in coll2)
                     {
                         StyleBase sb = trx.GetObject(id, OpenMode.ForRead) as StyleBase;
-                        rb.Add(new TypedValue((int)LispDataType.Text, (object)sb.Name));
+                        rb.Add(new TypedValue((int)LispDataType.Text, sb.Name));
                     }
 
                     rb.Add(new TypedValue((int)LispDataType.Text, ">Appur>"));
                     foreach (ObjectId id in coll3)
                     {
                         StyleBase sb = trx.GetObject(id, OpenMode.ForRead) as StyleBase;
-                        rb.Add(new TypedValue((int)LispDataType.Text, (object)sb.Name));
+                        rb.Add(new TypedValue((int)LispDataType.Text, sb.Name));
                     }
 
                     rb.Add(new TypedValue((int)LispDataType.Text, ">Pipes>"));
                     foreach (ObjectId id in coll4)
                     {
                         StyleBase sb = trx.GetObject(id, OpenMode.ForRead) as StyleBase;
-                        rb.Add(new TypedValue((int)LispDataType.Text, (object)sb.Name));
+                        rb.Add(new TypedValue((int)LispDataType.Text, sb.Name));
                     }
 
                 }
@@ -112,7 +112,7 @@ namespace SmartLib
                         foreach (ObjectId oPl in PPs)
                         {
                             PressurePartList tList = tr.GetObject(oPl, OpenMode.ForRead) as PressurePartList;
-                            rb.Add(new TypedValue((int)LispDataType.Text, (object)tList.Name));
+                            rb.Add(new TypedValue((int)LispDataType.Text, tList.Name));
                         }
                     }
                     else
@@ -194,13 +194,11 @@ namespace SmartLib
         /// <returns></returns>
         public static List<string> GetPNetworks()
         {
-            CivilDocument acc3doc = CivilApplication.ActiveDocument;
-            ObjectIdCollection ids = null;
             List<string> pNetworks = new List<string>();
 
             using (Transaction trx = Application.DocumentManager.MdiActiveDocument.Database.TransactionManager.StartTransaction())
             {
-                ids = CivilApplication.ActiveDocument.GetPressurePipeNetworkIds();
+                ObjectIdCollection ids = CivilApplication.ActiveDocument.GetPressurePipeNetworkIds();
 
                 if (!(ids == null || ids.Count < 1))
                     foreach (ObjectId id in ids) // For each network
@@ -317,7 +315,7 @@ namespace SmartLib
                             ret.Add(new TypedValue((int)LispDataType.Text, ("thk")));
                             ret.Add(new TypedValue((int)LispDataType.Double, pPipe.WallThickness));
                             ret.Add(new TypedValue((int)LispDataType.Text, ("desc")));
-                            ret.Add(new TypedValue((int)LispDataType.Text, (string)pPipe.PartDescription));
+                            ret.Add(new TypedValue((int)LispDataType.Text, pPipe.PartDescription));
                             ret.Add(new TypedValue((int)LispDataType.ListEnd, ""));
                         }
                         ret.Add(new TypedValue((int)LispDataType.ListEnd, ""));
@@ -444,8 +442,6 @@ namespace SmartLib
             var ed = doc.Editor;
             var db = Application.DocumentManager.MdiActiveDocument.Database;
             var acc3doc = CivilApplication.ActiveDocument;
-            var cUcsM = doc.Editor.CurrentUserCoordinateSystem;
-            var cUcs = cUcsM.CoordinateSystem3d;
             try
             {
                 using (Transaction tr = Application.DocumentManager.MdiActiveDocument.Database.TransactionManager.StartTransaction())
@@ -466,7 +462,6 @@ namespace SmartLib
                     SelectionSet nn = SuGravity.GetNodes(mySu);
                     ObjectIdCollection myIDsP = new ObjectIdCollection(ss?.GetObjectIds() ?? new ObjectId[0]);
                     ObjectIdCollection myIDsN = new ObjectIdCollection(nn?.GetObjectIds() ?? new ObjectId[0]);
-                    var PPs = acc3doc.Styles.GetPressurePartLists();
                     var pMeter = new ProgressMeter();
                     pMeter.Start("Done so far");
                     pMeter.SetLimit(myIDsP.Count + myIDsN.Count);
@@ -479,8 +474,7 @@ namespace SmartLib
                         return;
                     }
 
-                    ObjectIdCollection pNn = null;
-                    pNn = acc3doc.GetPressurePipeNetworkIds();
+                    ObjectIdCollection pNn = acc3doc.GetPressurePipeNetworkIds();
                     if (pNn == null) // Check that network creation is done properly
                     {
                         ed.WriteMessage(" .... Oops can't create it\n", myNetNam);
@@ -639,12 +633,11 @@ namespace SmartLib
                                     var tmpC = ((tmpPl.GetDistanceAtParameter(i + 0.5) * oLen) + inVert1);
                                     var ptA = tmpPl.GetPointAtParameter(i);
                                     var ptB = tmpPl.GetPointAtParameter(i + 1);
-                                    var ptC = tmpPl.GetPointAtParameter((double)i + 0.5);
+                                    var ptC = tmpPl.GetPointAtParameter(i + 0.5);
                                     var intAng = tmpPl.GetBulgeAt(i);
                                     Point3d plPtA = new Point3d(ptA.X, ptA.Y, tmpA);
                                     Point3d plPtB = new Point3d(ptB.X, ptB.Y, tmpB);
                                     Point3d plPtC = new Point3d(ptC.X, ptC.Y, tmpC);
-                                    var arcTest = intAng < 0;
                                     ObjectId ObjectIdToBeUsed = ObjectId.Null;
                                     if (intAng != 0)
                                     {
@@ -696,7 +689,6 @@ namespace SmartLib
             
 
                     // CASTING STRUCTURE!
-                    var hndlPipe = new Dictionary<string, ObjectId>();
                     ed.WriteMessage("\nProcessing Nodes..None");
                     foreach (ObjectId stId in myIDsN)
                     {
@@ -751,7 +743,6 @@ namespace SmartLib
                         {
                             var inSkO = GetNodeCenL(tmpSt.Handle.ToString(), "P" + mySu, cpp);
                             Point3d pos = new Point3d(tmpSt.Position.X, tmpSt.Position.Y, inSkO);
-                            ObjectId tapS = ObjectId.Null;
                             try
                             {
                                 var pSize = SuGetPressurePartSze(cFam, fam, sze, sct.Substring(0, 4));
@@ -873,13 +864,11 @@ namespace SmartLib
                     var oPl = PPs[pls];
                     PressurePartList cList = tr.GetObject(oPl, OpenMode.ForRead) as PressurePartList;
                     List<PressurePartType> PTs = cList.GetPartTypes(PressurePartDomainType.Pipe);
-                    PressurePartType myType;
                     foreach (var tItem in PTs)
                     {
                         var tmpStr = cList.GetParts(tItem)[0].GetProperty(PressurePartContextType.Alias);
                         if (fam == tmpStr.ToString())
                         {
-                            myType = tItem;
                             var tmpSTyles = cList.GetParts(tItem);
                             foreach (var tSty in tmpSTyles)
                             {
@@ -924,13 +913,11 @@ namespace SmartLib
                             PTs = cList.GetPartTypes(PressurePartDomainType.Appurtenance);
                             break;
                     }
-                    PressurePartType myType;
                     foreach (var tItem in PTs)
                     {
                         var tmpStr = cList.GetParts(tItem)[0].GetProperty(PressurePartContextType.Alias);
                         if (fam == tmpStr.ToString())
                         {
-                            myType = tItem;
                             var tmpSTyles = cList.GetParts(tItem);
                             foreach (var tSty in tmpSTyles)
                             {
@@ -1137,12 +1124,11 @@ namespace SmartLib
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
             Editor ed = doc.Editor;
-            ObjectId oPipe = ObjectId.Null;
 
             foreach (var cStr in cppls)
             {
                 ed.WriteMessage("\ntryGet: " + cStr);
-                if (hndlPipe.TryGetValue(cStr, out oPipe))
+                if (hndlPipe.TryGetValue(cStr, out ObjectId oPipe))
                 {
                     ed.WriteMessage(" --> opphndle: " + cStr);
                     ConnectToPipe(oStructure, oPipe);

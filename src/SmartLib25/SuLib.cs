@@ -18,7 +18,6 @@ namespace SmartLib25
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
             // Structure to hold field information
-            List<Dictionary<string, string>> records = new List<Dictionary<string, string>>();
             List<string> returntable = new List<string>();
 
             // Read DBF file
@@ -71,10 +70,7 @@ namespace SmartLib25
                         record[field.Name] = v;
                     }
 
-                    # region LOG record
                     returntable.Add($"{i},{string.Join(",", record.Select(kv => kv.Value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? kv.Value : "\"" + kv.Value.Replace("\"", "\"\"") + "\""))}");
-                    records.Add(record);
-                    #endregion
 
 
                 }

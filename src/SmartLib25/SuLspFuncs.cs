@@ -96,7 +96,6 @@ namespace SmartLib25
                 }
                 else if (viz.TypeCode == (int)LispDataType.Text)
                 {
-                    blk = (BlockReference)t.GetObject(BIDs[0], OpenMode.ForRead);
                     visState = (string)viz.Value;
                 }
                 else
@@ -105,8 +104,7 @@ namespace SmartLib25
                 }
             }
             ResultBuffer rb = new ResultBuffer();
-            int cg = 0;
-            cg = SuLib.SetDynViz(ss, vizIndex, visState);
+            int cg = SuLib.SetDynViz(ss, vizIndex, visState);
             rb.Add(new TypedValue((int)LispDataType.Int32, cg));
             sw.Stop();
             ed.WriteMessage($"\nChanged {cg} in {sw.ElapsedMilliseconds}ms");
