@@ -31,11 +31,11 @@ namespace SmartLib
                 psd.SetAppliesToFilter(appliesToFilter, onlyObjectsInDefinition);
 
                 // Network property
-                var nwetDef = new PropertyDefinition() { Name = "Network" };
-                nwetDef.Description = "Network name";
-                nwetDef.DataType = Autodesk.Aec.PropertyData.DataType.Text;
-                nwetDef.DefaultData = "";
-                psd.Definitions.Add(nwetDef);
+                var networkDef = new PropertyDefinition() { Name = "Network" };
+                networkDef.Description = "Network name";
+                networkDef.DataType = Autodesk.Aec.PropertyData.DataType.Text;
+                networkDef.DefaultData = "";
+                psd.Definitions.Add(networkDef);
 
                 // Node ID property
                 var nidDef = new PropertyDefinition() { Name = "NodeID" };
@@ -131,11 +131,11 @@ namespace SmartLib
                 psd.SetAppliesToFilter(appliesToFilter, onlyObjectsInDefinition);
 
                 // Network property
-                var nwetDef = new PropertyDefinition() { Name = "Network" };
-                nwetDef.Description = "Network name";
-                nwetDef.DataType = Autodesk.Aec.PropertyData.DataType.Text;
-                nwetDef.DefaultData = "";
-                psd.Definitions.Add(nwetDef);
+                var networkDef = new PropertyDefinition() { Name = "Network" };
+                networkDef.Description = "Network name";
+                networkDef.DataType = Autodesk.Aec.PropertyData.DataType.Text;
+                networkDef.DefaultData = "";
+                psd.Definitions.Add(networkDef);
 
                 // Tag property
                 var tagDef = new PropertyDefinition() { Name = "Tag" };
@@ -166,18 +166,18 @@ namespace SmartLib
                 psd.Definitions.Add(endDef);
 
                 // Start Invert level property
-                var invetstDef = new PropertyDefinition() { Name = "StartInvert" };
-                invetstDef.Description = "Start invert level (m)";
-                invetstDef.DataType = Autodesk.Aec.PropertyData.DataType.Text;
-                invetstDef.DefaultData = "";
-                psd.Definitions.Add(invetstDef);
+                var invertStartDef = new PropertyDefinition() { Name = "StartInvert" };
+                invertStartDef.Description = "Start invert level (m)";
+                invertStartDef.DataType = Autodesk.Aec.PropertyData.DataType.Text;
+                invertStartDef.DefaultData = "";
+                psd.Definitions.Add(invertStartDef);
 
                 // End Invert level property
-                var invetedDef = new PropertyDefinition() { Name = "EndInvert" };
-                invetedDef.Description = "Stop invert level (m)";
-                invetedDef.DataType = Autodesk.Aec.PropertyData.DataType.Text;
-                invetedDef.DefaultData = "";
-                psd.Definitions.Add(invetedDef);
+                var invertEndDef = new PropertyDefinition() { Name = "EndInvert" };
+                invertEndDef.Description = "Stop invert level (m)";
+                invertEndDef.DataType = Autodesk.Aec.PropertyData.DataType.Text;
+                invertEndDef.DefaultData = "";
+                psd.Definitions.Add(invertEndDef);
 
                 // Size property
                 var sizeDef = new PropertyDefinition() { Name = "Size" };

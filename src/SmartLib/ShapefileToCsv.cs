@@ -22,7 +22,7 @@ public static class ShapefileToCsv
 
         // 100 bytes header, skip
         br.ReadBytes(100);
-        int iCaculateRecord = 0;
+        int recordIndex = 0;
         while (br.BaseStream.Position < br.BaseStream.Length)
         {
             int recNo = br.ReadInt32();
@@ -42,10 +42,10 @@ public static class ShapefileToCsv
             };
             if (!string.IsNullOrEmpty(geomWkt))
             {
-                sw.Write(lsAttribute[iCaculateRecord+1] + "," + geomWkt);
+                sw.Write(lsAttribute[recordIndex+1] + "," + geomWkt);
                 sw.WriteLine();
             }
-            iCaculateRecord++;
+            recordIndex++;
 
             br.BaseStream.Position = recStart + contLen; // 跳到下一条
         }

@@ -251,7 +251,7 @@ namespace SmartLib
                 }
                 if (clearance < minClear)
                 {
-                    SuLib.InsertAndFillAtrrib(pClearance, bName, atDictionary, "0");
+                    SuLib.InsertAndFillAttrib(pClearance, bName, atDictionary, "0");
                     return true;
                 }
             }
@@ -311,7 +311,7 @@ namespace SmartLib
             }
             if (clearance < minClear)
             {
-                SuLib.InsertAndFillAtrrib(pClearance, bName, atDictionary, "0");
+                SuLib.InsertAndFillAttrib(pClearance, bName, atDictionary, "0");
                 return true;
             }
             return false;
@@ -367,7 +367,7 @@ namespace SmartLib
             }
             if (clearance < minClear)
             {
-                SuLib.InsertAndFillAtrrib(pClearance, bName, atDictionary, "0");
+                SuLib.InsertAndFillAttrib(pClearance, bName, atDictionary, "0");
                 return true;
             }
             return false;

@@ -238,7 +238,7 @@ namespace SmartLib
             TypedValue[] aargs = args.AsArray();
             if (!(aargs.Length == 5)) throw new System.ArgumentException("Wrong number of arguments");
 
-            string sLabelClassName = (string)aargs[0].Value;
+            string sNetworkID = (string)aargs[0].Value;
             string sNetworkName = (string)aargs[1].Value;
             string sNlabel = (string)aargs[2].Value;
             string sNetworkLabelstyle = (string)aargs[3].Value;
@@ -263,17 +263,17 @@ namespace SmartLib
                     {
                         ed.WriteMessage("\nAdding to existing network : {0}", sNetworkName);
                     }
-                    SelectionSet pipeselection = GetPipes(sLabelClassName);
-                    SelectionSet nodeselection = GetNodes(sLabelClassName);
-                    ObjectIdCollection iPipebject = new ObjectIdCollection(pipeselection?.GetObjectIds() ?? new ObjectId[0]);
-                    ObjectIdCollection iNodeobject = new ObjectIdCollection(nodeselection?.GetObjectIds() ?? new ObjectId[0]);
+                    SelectionSet pipeselection = GetPipes(sNetworkID);
+                    SelectionSet nodeselection = GetNodes(sNetworkID);
+                    ObjectIdCollection pipeIds = new ObjectIdCollection(pipeselection?.GetObjectIds() ?? new ObjectId[0]);
+                    ObjectIdCollection nodeIds = new ObjectIdCollection(nodeselection?.GetObjectIds() ?? new ObjectId[0]);
 
 
                     Autodesk.Civil.DatabaseServices.Styles.PartsListCollection myplset = civDoc.Styles.PartsListSet;
 
                     Autodesk.AutoCAD.Runtime.ProgressMeter pmeter = new Autodesk.AutoCAD.Runtime.ProgressMeter();
                     pmeter.Start("Done so far");
-                    pmeter.SetLimit(iPipebject.Count + iNodeobject.Count);
+                    pmeter.SetLimit(pipeIds.Count + nodeIds.Count);
 
                     Autodesk.Civil.DatabaseServices.Network Mynetwork = tr.GetObject(networkId,OpenMode.ForWrite) as Autodesk.Civil.DatabaseServices.Network;
 
@@ -296,12 +296,12 @@ namespace SmartLib
                     List<string> problemNodes = new List<string>();
 
                     ed.WriteMessage("\nProcessing Nodes..");
-                    foreach (ObjectId id in iNodeobject)
+                    foreach (ObjectId id in nodeIds)
                     {
 
                         pmeter.MeterProgress();
                         BlockReference br = tr.GetObject(id, OpenMode.ForRead) as BlockReference;
-                        ResultBuffer nodedata = br.GetXDataForApplication("N" + sLabelClassName);
+                        ResultBuffer nodedata = br.GetXDataForApplication("N" + sNetworkID);
                         TypedValue[] label_data = nodedata.AsArray();
 
                         Dictionary<string, string> datadictionary = new Dictionary<string, string>();
@@ -393,11 +393,11 @@ namespace SmartLib
                     else { ed.WriteMessage("...Done:"); }
                     ed.WriteMessage("\nProcessing Pipes..");
 
-                    foreach (ObjectId id in iPipebject)
+                    foreach (ObjectId id in pipeIds)
                     {
                         pmeter.MeterProgress();
                         Polyline polyline = tr.GetObject(id, OpenMode.ForRead) as Polyline;
-                        ResultBuffer linedata = polyline.GetXDataForApplication("P" + sLabelClassName);
+                        ResultBuffer linedata = polyline.GetXDataForApplication("P" + sNetworkID);
 
                         TypedValue[] label_data = linedata.AsArray();
 
@@ -472,10 +472,10 @@ namespace SmartLib
                                 MyField = myrec.GetDataFieldBy(Autodesk.Civil.DatabaseServices.PartContextType.WidthOrDiameter);
                             }
 
-                            double nodeDia = (double)MyField.Value; 
+                            double pipeDia = (double)MyField.Value; 
 
-                            double pipeIL1 = Convert.ToDouble(datadictionary["IL1"]) + (nodeDia * 0.0005);
-                            double pipeIL2 = Convert.ToDouble(datadictionary["IL2"]) + (nodeDia * 0.0005);
+                            double pipeIL1 = Convert.ToDouble(datadictionary["IL1"]) + (pipeDia * 0.0005);
+                            double pipeIL2 = Convert.ToDouble(datadictionary["IL2"]) + (pipeDia * 0.0005);
                             double numberOfSections = polyline.EndParam;
 
 

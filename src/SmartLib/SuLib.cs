@@ -437,7 +437,7 @@ namespace SmartLib
             return maxLen;
         }
 
-        public static void InsertAndFillAtrrib(Point3d insPt, string insName, Dictionary<string, string> inputAtt, string sLayer)
+        public static void InsertAndFillAttrib(Point3d insPt, string insName, Dictionary<string, string> inputAtt, string sLayer)
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
@@ -1067,7 +1067,7 @@ namespace SmartLib
             return grpz;
         }
 
-        public static List<string> DiaGroups2(string appNP, SelectionSet ssNP)
+        public static List<string> DiaGroups(string appNP, SelectionSet ssNP)
         {
             string sz = appNP.Substring(0, 1) == "P" ? "BWD" : "WID";
             List<string> grpz = new List<string>();
@@ -1500,7 +1500,7 @@ namespace SmartLib
             return CSVParser.Split(csv.Substring(1, csv.Length - 2));
         }
 
-        public static List<string> assos(string str, List<string> hnd_lst)
+        public static List<string> Assoc(string str, List<string> hnd_lst)
         {
             List<string> lst_outwords = new List<string>();
             foreach (string w in hnd_lst)

@@ -27,30 +27,30 @@ namespace SmartLib
             var cd = CivilApplication.ActiveDocument;
             var rb = new ResultBuffer();
 
-            var coll2 = cd.Styles.GetPressureFittingStyles();
-            var coll3 = cd.Styles.GetPressureAppurtenanceStyles();
-            var coll4 = cd.Styles.GetPressurePipeStyles();
+            var fittingStyles = cd.Styles.GetPressureFittingStyles();
+            var appurtenanceStyles = cd.Styles.GetPressureAppurtenanceStyles();
+            var pipeStyles = cd.Styles.GetPressurePipeStyles();
 
             using (Transaction trx = db.TransactionManager.StartTransaction())
             {
                 try
                 {
                     rb.Add(new TypedValue((int)LispDataType.Text, ">Fittn>"));
-                    foreach (ObjectId id in coll2)
+                    foreach (ObjectId id in fittingStyles)
                     {
                         StyleBase sb = trx.GetObject(id, OpenMode.ForRead) as StyleBase;
                         rb.Add(new TypedValue((int)LispDataType.Text, sb.Name));
                     }
 
                     rb.Add(new TypedValue((int)LispDataType.Text, ">Appur>"));
-                    foreach (ObjectId id in coll3)
+                    foreach (ObjectId id in appurtenanceStyles)
                     {
                         StyleBase sb = trx.GetObject(id, OpenMode.ForRead) as StyleBase;
                         rb.Add(new TypedValue((int)LispDataType.Text, sb.Name));
                     }
 
                     rb.Add(new TypedValue((int)LispDataType.Text, ">Pipes>"));
-                    foreach (ObjectId id in coll4)
+                    foreach (ObjectId id in pipeStyles)
                     {
                         StyleBase sb = trx.GetObject(id, OpenMode.ForRead) as StyleBase;
                         rb.Add(new TypedValue((int)LispDataType.Text, sb.Name));
@@ -271,23 +271,23 @@ namespace SmartLib
                             string nstaNm = "";
                             if (nstaPid != ObjectId.Null)
                             {
-                                PressurePart sTsrt = tr2.GetObject(nstaPid, OpenMode.ForRead) as PressurePart;
-                                nstaNm = sTsrt.Name;
+                                PressurePart sTstart = tr2.GetObject(nstaPid, OpenMode.ForRead) as PressurePart;
+                                nstaNm = sTstart.Name;
                             }
                             else
                             {
                                 nstaNm = "*";
                             }
 
-                            string nnenNm = "";
+                            string nendNm = "";
                             if (nenPid != ObjectId.Null)
                             {
                                 PressurePart sTend = tr2.GetObject(nenPid, OpenMode.ForRead) as PressurePart;
-                                nnenNm = sTend.Name;
+                                nendNm = sTend.Name;
                             }
                             else
                             {
-                                nnenNm = "*";
+                                nendNm = "*";
                             }
 
                             ret.Add(new TypedValue((int)LispDataType.Text, ("name")));
@@ -295,7 +295,7 @@ namespace SmartLib
                             ret.Add(new TypedValue((int)LispDataType.Text, ("n1")));
                             ret.Add(new TypedValue((int)LispDataType.Text, (nstaNm)));
                             ret.Add(new TypedValue((int)LispDataType.Text, ("n2")));
-                            ret.Add(new TypedValue((int)LispDataType.Text, (nnenNm)));
+                            ret.Add(new TypedValue((int)LispDataType.Text, (nendNm)));
                             ret.Add(new TypedValue((int)LispDataType.Text, ("p1x")));
                             ret.Add(new TypedValue((int)LispDataType.Double, pPipe.StartPoint.X));
                             ret.Add(new TypedValue((int)LispDataType.Text, ("p1y")));
@@ -556,21 +556,21 @@ namespace SmartLib
                             var offSet = (szeOD * .0005) - (szeWid * Suvar.UUS2B);
                             var inVert1 = inv1 + offSet;
                             var inVert2 = inv2 + offSet;
-                            var eplcas = tmpPl.EndParam;
-                            if (eplcas > 1)
+                            var endParam = tmpPl.EndParam;
+                            if (endParam > 1)
                             {
                                 prCount++;
 
                                 var c3dPl = SuLib.LwUpOneTS(plId, mySu, tr);
                                 var tmpPl3 = tr.GetObject(c3dPl, OpenMode.ForRead) as Polyline3d; // not for write because error
 
-                                var prManeName = "PipeRun-" + prCount.ToString();
-                                pNwk.PipeRuns.createPipeRun(prManeName, tmpPl, tSze, 0, true);
-                                var prIdAlim = pNwk.PipeRuns[prManeName].AlignmentId;
-                                Alignment prAlim = (Alignment)tr.GetObject(prIdAlim, OpenMode.ForWrite);
-                                prAlim.Update();
+                                var prName = "PipeRun-" + prCount.ToString();
+                                pNwk.PipeRuns.createPipeRun(prName, tmpPl, tSze, 0, true);
+                                var prAlignmentId = pNwk.PipeRuns[prName].AlignmentId;
+                                Alignment prAlignment = (Alignment)tr.GetObject(prAlignmentId, OpenMode.ForWrite);
+                                prAlignment.Update();
 
-                                var pipeIds = pNwk.PipeRuns[prManeName].GetPartIds();
+                                var pipeIds = pNwk.PipeRuns[prName].GetPartIds();
                                 int partCnt = pipeIds.Count;
                                 int nInFitt = 0;
                                 int pCount = 0;
@@ -600,9 +600,9 @@ namespace SmartLib
                                             mPoint = nInFitt;
                                         }
 
-                                        var xPont = tmpPl3.GetClosestPointTo(tmpPl.GetPointAtParameter(nInFitt), Vector3d.ZAxis, false);
+                                        var xPoint = tmpPl3.GetClosestPointTo(tmpPl.GetPointAtParameter(nInFitt), Vector3d.ZAxis, false);
                                         var tVal = tmpPl3.GetClosestPointTo(tmpPl.GetPointAtParameter((nInFitt + mPoint) / 2), Vector3d.ZAxis, false).Z;
-                                        cFitt.Position = new Point3d(xPont.X, xPont.Y, tVal);
+                                        cFitt.Position = new Point3d(xPoint.X, xPoint.Y, tVal);
                                     }
                                     else if (tPart is PressurePipe)
                                     {
@@ -623,7 +623,7 @@ namespace SmartLib
 
                             }
                             else {
-                                for (int i = 0; i < eplcas; i++)
+                                for (int i = 0; i < endParam; i++)
                                 {
                                     // interpolate inverts
                                     var plLen = tmpPl.Length;
@@ -741,8 +741,8 @@ namespace SmartLib
                         fam = fam.TrimEnd(']').TrimStart('[');
                         if (fam != "" & fam != "Null Structure")
                         {
-                            var inSkO = GetNodeCenL(tmpSt.Handle.ToString(), "P" + mySu, cpp);
-                            Point3d pos = new Point3d(tmpSt.Position.X, tmpSt.Position.Y, inSkO);
+                            var nodeCenL = GetNodeCenL(tmpSt.Handle.ToString(), "P" + mySu, cpp);
+                            Point3d pos = new Point3d(tmpSt.Position.X, tmpSt.Position.Y, nodeCenL);
                             try
                             {
                                 var pSize = SuGetPressurePartSze(cFam, fam, sze, sct.Substring(0, 4));
@@ -773,7 +773,7 @@ namespace SmartLib
 
                                     }
                                 }
-                                var cAss = SuLib.assos(stId.Handle.ToString(), allP);
+                                var cAss = SuLib.Assoc(stId.Handle.ToString(), allP);
                                 if (cAss.Count == 3)
                                 {
                                     ConnectThe3rd(attId, SuLib.HandEnt(cAss[0]), SuLib.HandEnt(cAss[1]), SuLib.HandEnt(cAss[2]));

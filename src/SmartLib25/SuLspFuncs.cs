@@ -55,7 +55,7 @@ namespace SmartLib25
             //get viz
             TypedValue viz = tvs[1];
             SelectionSet ss = null;
-            ObjectId[] BIDs = null;
+            ObjectId[] blockIds = null;
             int vizIndex = 0;
             object visState = null;
             if (key.TypeCode == (int)LispDataType.Text)
@@ -71,12 +71,12 @@ namespace SmartLib25
                 {
                     return null;
                 }
-                BIDs = ss.GetObjectIds();
+                blockIds = ss.GetObjectIds();
             }
             else if (key.TypeCode == (int)LispDataType.SelectionSet)
             {
                 ss = (SelectionSet)key.Value;
-                BIDs = ss.GetObjectIds();
+                blockIds = ss.GetObjectIds();
             }
             else
             {
@@ -86,7 +86,7 @@ namespace SmartLib25
             // get viznum by using the first member in ids
             using (Transaction t = db.TransactionManager.StartTransaction())
             {
-                BlockReference blk = (BlockReference)t.GetObject(BIDs[0], OpenMode.ForRead);
+                BlockReference blk = (BlockReference)t.GetObject(blockIds[0], OpenMode.ForRead);
                 vizIndex = SuLib.GetVizParamNo(blk);
                 if (viz.TypeCode == (int)LispDataType.Int32 || viz.TypeCode == (int)LispDataType.Int16) //visNum
                 {
