@@ -47,14 +47,14 @@ public static class ShapefileToCsv
             }
             recordIndex++;
 
-            br.BaseStream.Position = recStart + contLen; // 跳到下一条
+            br.BaseStream.Position = recStart + contLen; // on to the next record
         }
 
     }
     static string ReadPoint(BinaryReader br)
     {
         double x = br.ReadDouble(), y = br.ReadDouble();
-        return FormattableString.Invariant($"POINT Z ({x} {y} 0),{x},{y}");          // 无 Z 时给个 0
+        return FormattableString.Invariant($"POINT Z ({x} {y} 0),{x},{y}");          // no Z: 0
     }
     static string ReadPointZ(BinaryReader br)
     {

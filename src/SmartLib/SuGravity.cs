@@ -611,7 +611,6 @@ namespace SmartLib
             PromptEntityOptions peo = new PromptEntityOptions("\nSelect network part: ");
             peo.SetRejectMessage("\nOnly network parts");            
             peo.AddAllowedClass(typeof(Autodesk.Civil.DatabaseServices.Part), false);
-            peo.AddAllowedClass(typeof(Autodesk.Civil.DatabaseServices.Part), false);
             PromptEntityResult per = ed.GetEntity(peo);
 
             if (per.Status != PromptStatus.OK) return;
