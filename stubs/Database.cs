@@ -460,6 +460,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string Kind => "LWPOLYLINE";
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) => v.Insert(index, (pt, bulge));
+        public int NumberOfVertices => v.Count;
         public double GetBulgeAt(int index) => v[index].bulge;
         public override Point3d StartPoint => P(v[0].pt);
         public override Point3d EndPoint => P(v[^1].pt);

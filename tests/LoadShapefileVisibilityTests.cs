@@ -34,8 +34,8 @@ public class LoadShapefileVisibilityTests : Drawing
         {
             "No,NAME,ID,WKT,x,y",
             "0,Valve,1,POINT Z (1.5 2.5 0),1.5,2.5",
-            "1,Main,2,\"MULTILINESTRING Z ((0 0 0,10 0 0,10 5 0))\"",
-            "2,Plot,3,\"POLYGON Z ((0 0 0,4 0 0,4 4 0,0 0 0))\"",
+            "1,Main,2,\"MULTILINESTRING Z ((0 0 0,10 0 0,10 5 0))\",,",
+            "2,Plot,3,\"POLYGON Z ((0 0 0,4 0 0,4 4 0,0 0 0))\",,",
         };
         Assert.Equal(expected, File.ReadAllLines(Path.Combine(dir, "roads.csv")));
         Assert.Equal(expected, File.ReadAllLines(own));
@@ -57,7 +57,7 @@ public class LoadShapefileVisibilityTests : Drawing
         finally { CultureInfo.CurrentCulture = culture; }
         var csv = File.ReadAllLines(Path.Combine(dir, "roads.csv"));
         Assert.Equal("0,Valve,1,POINT Z (1.5 2.5 0),1.5,2.5", csv[1]);
-        Assert.Equal("1,\"M,in\",2,\"MULTILINESTRING Z ((0 0 0,10 0 0,10 5 0))\"", csv[2]);
+        Assert.Equal("1,\"M,in\",2,\"MULTILINESTRING Z ((0 0 0,10 0 0,10 5 0))\",,", csv[2]);
     }
 
     [Fact]

@@ -100,7 +100,7 @@ public static class ShapefileToCsv
             sb.Append("),");
         }
         sb.Length--;
-        sb.Append(")\"");
+        sb.Append(")\",,");
         return sb.ToString();
     }
     static string ReadPolylineZ(BinaryReader br)
@@ -185,7 +185,7 @@ public static class ShapefileToCsv
             sb.Append("),");
         }
         sb.Length--;
-        sb.Append(")\"");
+        sb.Append(")\",,");
         return sb.ToString();
     }
     static string ReadPolygonZ(BinaryReader br)
@@ -231,7 +231,7 @@ public static class ShapefileToCsv
             sb.Append("),");
         }
         sb.Length--;
-        sb.Append(")\"");
+        sb.Append(")\",,");
         return sb.ToString();
     }
     private static void CheckCounts(BinaryReader br, int numParts, int numPoints)

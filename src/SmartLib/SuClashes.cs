@@ -73,7 +73,7 @@ namespace SmartLib
             {
                 double l1SmallRad = SuLib.GetBoundaryRad(l1, "P" + nwkIDL);
                 if (l1SmallRad == -1)
-                    break;
+                    continue;
                 pm.MeterProgress();
                 iterationsCounter++;
                 SelectionSet near2 = GetNearPipes2PipesZ(l1, nwkIDS, warningDistance);
@@ -83,7 +83,7 @@ namespace SmartLib
                         iterations_P1_P2++;
                         double l2SmallRad = SuLib.GetBoundaryRad(l2, "P" + nwkIDS);
                         if (l2SmallRad == -1)
-                            break;
+                            continue;
 
                         bool found = PxP(l1, l2, nwkIDL, nwknmL, nwkIDS, nwknmS, l1SmallRad, l2SmallRad, minClear);
                         if (found)
@@ -403,8 +403,9 @@ namespace SmartLib
                 }
                 return null;
             }
-            catch
+            catch (System.Exception ex)
             {
+                ed.WriteMessage($"\n Error in node {oNodId.Handle}: {ex.Message}");
                 return null;
             }
         }
@@ -550,7 +551,7 @@ namespace SmartLib
                     double il2 = SuLib.XdAssocDbl("IL2", edXdata);
                     if (il2 == -100000000) return null;
                     double thk = SuLib.XdAssocDbl("THK", edXdata);
-                    if (il2 == -100000000) return null;
+                    if (thk == -100000000) return null;
 
                     string sct = SuLib.XdAssocStr("SCT", edXdata);
                     diam = diam * Suvar.UUS2B;

@@ -44,7 +44,11 @@ namespace SmartLib
                     tr.Commit();
                 }
             }
-            catch { }
+            catch (System.Exception ex)
+            {
+                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\nError: {0}", ex.Message);
+                return;
+            }
             Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\nDone {0}", cnt);
         }
         #endregion
@@ -89,7 +93,7 @@ namespace SmartLib
                     }
                 }
             }
-            catch { }
+            catch (System.Exception ex) { Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\nError: {0}", ex.Message); }
             return ids;
         }
     }

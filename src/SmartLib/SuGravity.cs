@@ -225,7 +225,7 @@ namespace SmartLib
                 }
                 
             }
-            catch { }
+            catch { return null; }
             return rsbf;
         }
 
@@ -280,6 +280,7 @@ namespace SmartLib
                     if (Mynetwork == null)
                     {
                         ed.WriteMessage("\nError: Can't create the network {0}\n", sNetworkName);
+                        pmeter.Stop();
                         return;
                     }
 

@@ -69,12 +69,12 @@ namespace SmartLib
                     double dd1 = dd;
                     do
                     {
-                        Point3d p3d = myPl.GetPointAtDist(dd1);
+                        Point3d p3d = myPl.GetPointAtDist(Math.Min(dd1, len));
                         double surfEl = myTin.FindElevationAtXY(p3d.X, p3d.Y);
                         sampledPoints.Add(surfEl);
                         dd1 = dd1 + dd;
 
-                    } while (dd1 <= len);
+                    } while (dd1 <= len + dd / 2);
                     
                     if (sampledPoints.Count != 0)
                     {
@@ -975,7 +975,7 @@ namespace SmartLib
                 {
                     DynamicBlockReferenceProperty dbrp = blk.DynamicBlockReferencePropertyCollection[paramPos];
                     dbrp.Value = dbrp.GetAllowedValues()[state];
-                    count++;
+                    if (count >= 0) count++; // -1 stays once a block has refused the state
                 }
                 catch
                 {
@@ -1212,7 +1212,7 @@ namespace SmartLib
                         Dictionary<string, string> dn = GetXdata(o, "P" + pipNwId);
                         if (dn == null)
                         {
-                            break;
+                            return null;
                         }
                         if (!dn.TryGetValue("IL1", out string ilv1) || !dn.TryGetValue("IL2", out string ilv2))
                         {

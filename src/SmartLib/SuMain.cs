@@ -56,7 +56,7 @@ namespace SmartLib
                     return pline3d;
                 }
             }
-            catch { }
+            catch (System.Exception ex) { doc.Editor.WriteMessage("\nError: {0}", ex.Message); }
             return null;
         }
         public static Polyline LwPolyline(Point2dCollection p2dCollVerts, string sLay)
@@ -83,7 +83,7 @@ namespace SmartLib
 
                     foreach (Point2d pt in p2dCollVerts)
                     {
-                        oAcPoly2d.AddVertexAt(0, pt, 0.0, 0.0, 0.0);
+                        oAcPoly2d.AddVertexAt(oAcPoly2d.NumberOfVertices, pt, 0.0, 0.0, 0.0);
                     }
 
                     oAcPoly2d.Layer = sLay;
@@ -93,7 +93,7 @@ namespace SmartLib
                     return oAcPoly2d;
                 }
             }
-            catch { }
+            catch (System.Exception ex) { oAcDoc.Editor.WriteMessage("\nError: {0}", ex.Message); }
             return null;
         }
         public static Circle Circle(Point3d p3dCen, double dRad, string slay)
@@ -136,7 +136,7 @@ namespace SmartLib
                     return oAcCircle;
                 }
             }
-            catch { }
+            catch (System.Exception ex) { oAcDoc.Editor.WriteMessage("\nError: {0}", ex.Message); }
             return null;
         }
         public static LayerTableRecord Layer(string sLayerName, short iColor)
@@ -166,7 +166,7 @@ namespace SmartLib
                     }
                 }
             }
-            catch { }
+            catch (System.Exception ex) { oAcDoc.Editor.WriteMessage("\nError: {0}", ex.Message); }
             return null;
         }
         public static ObjectId Poly3D(ObjectId lwpoly, double il1, double il2)
@@ -297,8 +297,9 @@ namespace SmartLib
                     return btrId;
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
+                curDoc.Editor.WriteMessage("\nError: {0}", ex.Message);
                 return ObjectId.Null;
             }
         }

@@ -932,8 +932,9 @@ namespace SmartLib
                     }
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
+                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n" + ex.Message);
             }
             return mySze;
         }
