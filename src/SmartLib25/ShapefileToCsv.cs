@@ -87,7 +87,7 @@ namespace SmartLib25
                 sb.Append("),");
             }
             sb.Length--; // Remove trailing comma after last ring
-            sb.Append(")\"");
+            sb.Append(")\",,");
             return sb.ToString();
         }
 
@@ -160,7 +160,7 @@ namespace SmartLib25
                 sb.Append("),");
             }
             sb.Length--; // Remove trailing comma after last ring
-            sb.Append(")\"");
+            sb.Append(")\",,");
             return sb.ToString();
         }
 
@@ -198,7 +198,7 @@ namespace SmartLib25
                 sb.Append("),");
             }
             sb.Length--; // Remove trailing comma after last ring
-            sb.Append(")\"");
+            sb.Append(")\",,");
             return sb.ToString();
         }
 

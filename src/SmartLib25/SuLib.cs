@@ -191,7 +191,7 @@ namespace SmartLib25
                                     continue;
                                 }
                                 blk.DynamicBlockReferencePropertyCollection[vizIndex].Value = vizStateNametoSet;
-                                cg++;
+                                if (cg >= 0) cg++; // -1 stays once a block has refused the state
                             }
                             catch
                             {
