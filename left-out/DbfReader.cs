@@ -27,6 +27,7 @@ namespace SmartLib
             for (int i = 0; i < fieldCount; i++)
             {
                 var nameBytes = br.ReadBytes(11);
+                if (nameBytes[0] == 0x0D) { fieldCount = i; break; } // header terminator: a backlink or padding follows
                 string name = Encoding.ASCII.GetString(nameBytes).TrimEnd('\0', ' ');
                 char type = (char)br.ReadByte();
                 br.ReadInt32(); // skip field address
@@ -36,13 +37,13 @@ namespace SmartLib
                 fieldLengths.Add(length);
             }
 
-            br.ReadByte(); // Header terminator
+            fs.Position = headerLength; // records start after the header terminator and any backlink or padding
 
             var records = new List<Dictionary<string, string>>(recordCount);
 
             for (int r = 0; r < recordCount; r++)
             {
-                br.ReadByte(); // deleted flag
+                bool deleted = br.ReadByte() == '*'; // deleted flag
                 var record = new Dictionary<string, string>();
 
                 for (int f = 0; f < fieldCount; f++)
@@ -51,7 +52,7 @@ namespace SmartLib
                     record[fieldNames[f]] = value;
                 }
 
-                records.Add(record);
+                if (!deleted) records.Add(record);
             }
 
             return (fieldNames, records);

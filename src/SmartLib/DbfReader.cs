@@ -22,6 +22,7 @@ public static class DbfReader
         var fieldLengths = new List<int>();
         for (int i = 0; i < fieldCount; i++)
         {
+            if (br.PeekChar() == 0x0D) { fieldCount = i; break; } // header terminator: a backlink or padding follows
             string name = Encoding.ASCII.GetString(br.ReadBytes(11)).TrimEnd('\0', ' ');
             char _type = (char)br.ReadByte();
             _ = br.ReadInt32(); // address
@@ -30,20 +31,20 @@ public static class DbfReader
             fieldNames.Add(name);
             fieldLengths.Add(length);
         }
-        br.ReadByte(); // terminator
+        fs.Position = headerLen; // records start after the terminator and any backlink or padding
 
         long maxRecords = (fs.Length - fs.Position) / Math.Max(1, recordLen);
         var records = new List<Dictionary<string, string>>((int)Math.Max(0, Math.Min(recordCount, maxRecords)));
         for (int r = 0; r < recordCount; r++)
         {
-            br.ReadByte(); // deletion flag
+            bool deleted = br.ReadByte() == '*'; // deletion flag
             var rec = new Dictionary<string, string>();
             for (int f = 0; f < fieldCount; f++)
             {
                 string value = Encoding.ASCII.GetString(br.ReadBytes(fieldLengths[f])).Trim();
                 rec[fieldNames[f]] = value;
             }
-            records.Add(rec);
+            if (!deleted) records.Add(rec);
         }
 
         return (fieldNames, records);

@@ -52,6 +52,7 @@ namespace SmartLib25
 
                     fields.Add((fieldName, fieldType, fieldLength));
                 }
+                reader.BaseStream.Position = headerLength; // records start after the header (past any backlink or padding)
                 // add a row for header
                 returntable.Add("No" + "," + string.Join(",", fields.Select(x => x.Name)));
                 // Read records
